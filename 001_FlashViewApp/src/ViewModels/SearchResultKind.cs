@@ -1,0 +1,4 @@
+namespace FlashView.App.ViewModels;
+
+/// <summary>What kind of result a card represents.</summary>
+public enum SearchResultKind { Folder, File }
