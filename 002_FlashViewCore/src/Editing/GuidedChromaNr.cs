@@ -32,7 +32,7 @@ public static class GuidedChromaNr
         System.Threading.Tasks.Parallel.For(0, height, row =>
         {
             int idx = row * width;
-            int src = row * 4;
+            int src = row * width * 4;
             for (int x = 0; x < width; x++, idx++, src += 4)
             {
                 float b = bgra[src] / 255f, g = bgra[src + 1] / 255f, r = bgra[src + 2] / 255f;

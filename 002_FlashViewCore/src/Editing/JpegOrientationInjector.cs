@@ -209,6 +209,9 @@ public static class JpegOrientationInjector
         else { b[i] = (byte)(v >> 24); b[i + 1] = (byte)(v >> 16); b[i + 2] = (byte)(v >> 8); b[i + 3] = (byte)v; }
     }
 
+    /// <summary>True when the stream carries an APP1 segment with an EXIF signature.</summary>
+    internal static bool HasExifApp1(byte[] jpeg) => FindExifApp1(jpeg) is not null;
+
     /// <summary>Sucht das erste APP1-Segment mit EXIF-Signatur
     /// (<see cref="JpegSegmentReader.ExifSignatureLax"/>).</summary>
     internal static JpegSegment? FindExifApp1(byte[] jpeg)
