@@ -10,6 +10,6 @@ public interface IImageDecoder
     /// </summary>
     Task<DecodedImage> DecodeAsync(
         string path,
-        int? targetWidth,
+        int? targetWidth = null,
         CancellationToken cancellationToken = default);
 }

@@ -17,8 +17,8 @@ public sealed record DecodedImage(int PixelWidth, int PixelHeight, object Native
 public sealed record ScanItem(
     ScanItemKind Kind,
     ImageEntry? Entry,
-    string? FolderPath,
-    int Depth);
+    string? FolderPath = null,
+    int Depth = 0);
 
 /// <summary>
 /// Default members are reachable only through the interface type. A sink or session that doesn't

@@ -4,5 +4,5 @@ namespace FlashView.Core.Abstractions
     /// Tells folders apart from files in scan results; it is declared in the Abstractions
     /// namespace.
     /// </summary>
-    public enum ScanItemKind { Folder, File }
+    public enum ScanItemKind { Folder, File, FoldersDiscovered }
 }

@@ -29,6 +29,12 @@ public static class TiffRawExifParser
                 got += n;
             }
         }
+        return Parse(bytes);
+    }
+
+    /// <summary>IFD0 and ExifIFD from a TIFF block in memory, such as the EXIF of a JPEG APP1.</summary>
+    public static RawExifData? Parse(byte[] bytes)
+    {
         var ifd0 = Cr3ExifParser.ParseTiffIfd(bytes, 0);
         if (ifd0 == null) return null;
 
