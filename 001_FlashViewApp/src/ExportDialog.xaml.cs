@@ -51,7 +51,7 @@ public partial class ExportDialog : Window
             TargetBox.Text = settings.ExportTargets[0];
         }
 
-        if (settings.ExportNamingMode == (int)ExportNaming.Prefix)
+        if (settings.ExportNamingMode == (int)ExportNaming.PrefixCounter)
             NamePrefixRadio.IsChecked = true;
         else
             NameOriginalRadio.IsChecked = true;
@@ -155,10 +155,10 @@ public partial class ExportDialog : Window
     private void UpdatePreview()
     {
         if (_paths.Count == 0) { PreviewText.Text = ""; return; }
-        var naming = NamePrefixRadio.IsChecked == true ? ExportNaming.Prefix : ExportNaming.Original;
+        var naming = NamePrefixRadio.IsChecked == true ? ExportNaming.PrefixCounter : ExportNaming.Original;
         // The preview shows the prefix as the first numbered name, for example "Trip" gives
         // "Trip001.jpg"; original mode shows the first selected file's name.
-        string dummy = naming == ExportNaming.Prefix
+        string dummy = naming == ExportNaming.PrefixCounter
             ? ExportService.SanitizeFileName(PrefixBox.Text) + "001"
             : System.IO.Path.GetFileNameWithoutExtension(_paths[0]);
         PreviewText.Text = L.S.Export_PreviewLabel + " " + dummy + ".jpg";
@@ -171,7 +171,7 @@ public partial class ExportDialog : Window
         // point and is rejected here.
         if (string.IsNullOrWhiteSpace(target)) return;
 
-        var naming = NamePrefixRadio.IsChecked == true ? ExportNaming.Prefix : ExportNaming.Original;
+        var naming = NamePrefixRadio.IsChecked == true ? ExportNaming.PrefixCounter : ExportNaming.Original;
         int? longEdge = (ResizeCheck.IsChecked == true)
             ? ComboInt(LongEdgeBox, 2048) : (int?)null;
         int quality = ComboInt(QualityBox, 92);

@@ -11,10 +11,8 @@ using System.Windows.Threading;
 using FlashView.App.Controls;
 using FlashView.App.Effects;
 using FlashView.App.Localization;
-using FlashView.App.Preferences;
 using FlashView.App.ViewModels;
 using FlashView.Core.Editing;
-using FlashView.Core.Versions;
 using FlashView.Infrastructure.Imaging;
 
 namespace FlashView.App

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 using FlashView.App.Services;
-using FlashView.App.Services.Abstractions;
 using FlashView.Core.Abstractions;
 using FlashView.Core.Domain;
 using FlashView.Infrastructure.FileSystem;

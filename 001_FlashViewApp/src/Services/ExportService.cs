@@ -94,7 +94,7 @@ public sealed class ExportService
     private async Task WriteJpegAsync(string src, string dest, int? longEdge, int quality,
         CancellationToken ct)
     {
-        var decoded = await _decoder.DecodeAsync(src, ct: ct).ConfigureAwait(false);
+        var decoded = await _decoder.DecodeAsync(src, null, ct).ConfigureAwait(false);
         var source = (System.Windows.Media.Imaging.BitmapSource)decoded.NativeSource;
         var bitmap = source;
         // A null, zero or negative edge length keeps the original size.

@@ -1,5 +1,3 @@
-using FlashView.Core.I18n;
-
 namespace FlashView.App.Services;
 
 /// <summary>

@@ -125,7 +125,7 @@ public sealed class XmpReviewStore : IReviewSink
     /// </summary>
     public Task PrefetchAsync(
         IReadOnlyList<string> paths,
-        IProgress<(int Done, int Total)> progress,
+        IProgress<(int done, int total)> progress,
         CancellationToken ct)
     {
         if (paths.Count == 0)

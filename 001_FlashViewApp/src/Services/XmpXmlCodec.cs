@@ -196,7 +196,7 @@ internal static class XmpXmlCodec
     public static string ToWritableLabel(string colorLabel, ColorLabelFormat format)
     {
         // Any format other than German writes the standard English name unchanged.
-        if (format != ColorLabelFormat.German)
+        if (format != ColorLabelFormat.LightroomLocalized)
             return colorLabel;
         return colorLabel switch
         {

@@ -10,7 +10,6 @@ using FlashView.Core.Abstractions;
 using FlashView.Core.Domain;
 using FlashView.Core.Imaging;
 using FlashView.Core.Navigation;
-using FlashView.Core.Psd;
 using FlashView.Infrastructure;
 
 namespace FlashView.App.ViewModels;

@@ -7,8 +7,6 @@ using System.Windows.Media.Imaging;
 using FlashView.Core.Abstractions;
 using FlashView.Core.Domain;
 using FlashView.Core.Navigation;
-using FlashView.Core.Slideshow;
-using FlashView.Core.Sorting;
 
 namespace FlashView.App.ViewModels;
 

@@ -1,14 +1,8 @@
 using FlashView.App.Services;
 using FlashView.Core.Domain;
 using FlashView.Core.Editing;
-using FlashView.Core.Exif;
 using FlashView.Core.Raw;
-using FlashView.Core.Session;
-using FlashView.Infrastructure.Formats;
-using FlashView.Infrastructure.Import;
-using FlashView.Infrastructure.Metadata;
 using FlashView.Infrastructure.Raw;
-using FlashView.Infrastructure.Xmp;
 using System.Linq;
 using System.Text.Json;
 using WinBmp = System.Windows.Media.Imaging.BitmapSource;

@@ -189,7 +189,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         if (!Settings.ExifEnabled)
         {
             if (SortNeedsExifDate(_sortMode))
-                SortMode = SortMode.ModifiedDate;
+                SortMode = _sortMode == SortMode.DateTakenAsc ? SortMode.DateAsc : SortMode.DateDesc;
             bool hadExifFilter = Filter.HasExifFilter;
             Filter.ClearExifFacets();
             if (hadExifFilter)

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using FlashView.App.Localization.L;
+using static FlashView.App.Localization.L;
 using FlashView.Core.Domain;
 
 namespace FlashView.App.ViewModels;
