@@ -1,0 +1,51 @@
+using System.Globalization;
+
+namespace FlashView.App.Services.License;
+
+/// <summary>
+/// The latest server time the program has seen (the Date header of its web calls), kept in the app data
+/// folder. Expiry checks read <see cref="UtcNow"/>, so a system clock set back does not extend a trial or
+/// a timed licence.
+/// </summary>
+internal static class ServerClock
+{
+    private static readonly object Gate = new();
+
+    private static readonly string MarkPath = Path.Combine(AppPaths.AppDataDir, "servertime");
+
+    /// <summary>The later of the system clock and the high-water mark.</summary>
+    public static DateTime UtcNow
+    {
+        get
+        {
+            var now = DateTime.UtcNow;
+            var mark = ReadMark();
+            return mark > now ? mark : now;
+        }
+    }
+
+    /// <summary>Raises the high-water mark to <paramref name="utc"/>; an earlier time leaves it.</summary>
+    public static void Update(DateTime utc)
+    {
+        lock (Gate)
+        {
+            if (utc <= ReadMark()) return;
+            AtomicFile.WriteAllText(MarkPath, utc.Ticks.ToString(CultureInfo.InvariantCulture));
+        }
+    }
+
+    private static DateTime ReadMark()
+    {
+        try
+        {
+            return long.TryParse(File.ReadAllText(MarkPath), NumberStyles.None, CultureInfo.InvariantCulture, out var ticks)
+                   && ticks > 0 && ticks <= DateTime.MaxValue.Ticks
+                ? new DateTime(ticks, DateTimeKind.Utc)
+                : DateTime.MinValue;
+        }
+        catch (IOException)
+        {
+            return DateTime.MinValue;
+        }
+    }
+}
