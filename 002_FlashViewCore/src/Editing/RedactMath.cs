@@ -107,9 +107,9 @@ public static class RedactMath
     /// </summary>
     private static (int Sx, int Sy) HandleSign(RedactHandle h) => h switch
     {
-        RedactHandle.NW => (-1, -1), RedactHandle.N => (0, -1), RedactHandle.NE => (1, -1),
-        RedactHandle.E => (1, 0), RedactHandle.SE => (1, 1), RedactHandle.S => (0, 1),
-        RedactHandle.SW => (-1, 1), RedactHandle.W => (-1, 0),
+        RedactHandle.TopLeft => (-1, -1), RedactHandle.Top => (0, -1), RedactHandle.TopRight => (1, -1),
+        RedactHandle.Right => (1, 0), RedactHandle.BottomRight => (1, 1), RedactHandle.Bottom => (0, 1),
+        RedactHandle.BottomLeft => (-1, 1), RedactHandle.Left => (-1, 0),
         _ => (0, 0)
     };
 
