@@ -18,6 +18,11 @@ public partial class HelpWindow : Window
             // Capped to the work area so the sheet is not clipped on a small desktop.
             MaxHeight = Math.Max(240, SystemParameters.WorkArea.Height - 96);
         };
+        // A click outside the sheet deactivates it, which closes it as its footer says; the flag
+        // keeps the deactivation that closing itself causes from closing twice.
+        bool closing = false;
+        Closing += (_, _) => closing = true;
+        Deactivated += (_, _) => { if (!closing) Close(); };
     }
 
     // Escape or F1 closes the sheet.

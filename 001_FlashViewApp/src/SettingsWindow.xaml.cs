@@ -339,7 +339,7 @@ public partial class SettingsWindow : Window
         if (ShootDepthBox.SelectedIndex >= 0)
             _working.DefaultShootDepth = ShootDepthBox.SelectedIndex;
 
-        await _vm.ApplySettings(_working);
+        await _vm.ApplySettingsAsync(_working);
         // Setting DialogResult on a window that was closed during the await would throw, so it is
         // skipped in that case.
         if (IsVisible)

@@ -68,6 +68,17 @@ public sealed class AppSettings
     public List<string> CopyTargets { get; set; } = [];
     public bool CopyVerify { get; set; } = true;
 
+    /// <summary>The card import's last choices; destinations most recent first.</summary>
+    public List<string> ImportTargets { get; set; } = [];
+    public bool ImportNestYear { get; set; } = true;
+    public bool ImportNestDate { get; set; } = true;
+    public bool ImportSplitByDay { get; set; }
+    public int ImportDayStartHour { get; set; }
+    public bool ImportRenameFiles { get; set; }
+    public string ImportRenamePattern { get; set; } = "{YYYY}{MM}{DD}_{filename}";
+    public bool ImportVerify { get; set; } = true;
+    public bool ImportEject { get; set; }
+
     public bool SecondaryDisplayActive { get; set; }
     public double? ExifPanelRightOffset { get; set; }
     public double? ExifPanelTopOffset { get; set; }
@@ -117,6 +128,8 @@ public sealed class AppSettings
     public void TouchExportTarget(string path) => Touch(ExportTargets, path);
 
     public void TouchCopyTarget(string path) => Touch(CopyTargets, path);
+
+    public void TouchImportTarget(string path) => Touch(ImportTargets, path);
 
     /// <summary>Never null: a root without saved prefs gets empty ones.</summary>
     public RootPrefs GetPrefsForRoot(string rootPath)
