@@ -11,7 +11,8 @@ internal static class ServerClock
 {
     private static readonly object Gate = new();
 
-    private static readonly string MarkPath = Path.Combine(AppPaths.AppDataDir, "servertime");
+    /// <summary>The file of the mark; tests point it at a temp folder.</summary>
+    internal static string MarkPath { get; set; } = Path.Combine(AppPaths.AppDataDir, "servertime");
 
     /// <summary>The later of the system clock and the high-water mark.</summary>
     public static DateTime UtcNow
