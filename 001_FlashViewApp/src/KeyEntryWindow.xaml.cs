@@ -19,6 +19,8 @@ public partial class KeyEntryWindow : Window
     {
         InitializeComponent();
         Loaded += (_, _) => KeyBox.Focus();
+        // While a request runs the window stays open, so its answer (a certificate) is not lost.
+        Closing += (_, e) => e.Cancel = !IsEnabled;
     }
 
     /// <summary>Shows the dialog; true when a certificate was stored.</summary>
