@@ -1315,6 +1315,28 @@ internal sealed class ThumbnailCache
         }
     }
 
+    /// <summary>Drops the paths' bitmaps and reloads the ones in the viewport.</summary>
+    public void ReloadPaths(IEnumerable<string> paths)
+    {
+        EvictPaths(paths);
+        ReplayViewport();
+    }
+
+    /// <summary>After a quarter turn: the recorded sizes swap and the thumbnails reload.</summary>
+    public void RefreshAfterRotate(IEnumerable<string> paths)
+    {
+        List<string> list = paths.ToList();
+        SwapNativeSizes(list);
+        ReloadPaths(list);
+    }
+
+    /// <summary>Reruns the warm-up from the centre, which touches every stale catalogue entry.</summary>
+    public void RefreshExif(string? centerPath)
+    {
+        CancellationTokenSource cts = CtsExt.Replace(ref _warmUpCts);
+        _warmUpTask = StartWarmUp(cts.Token, centerPath);
+    }
+
     private static bool WasWrittenSince(string path, DateTime sinceUtc)
     {
         try

@@ -41,8 +41,8 @@ internal sealed class ImageDecodePipeline
     private volatile ImageNavigator? _navigator;
     private long _lastEvictionTicks;
 
-    private readonly SourceBitmapCache _previewCache = new();
-    private readonly SourceBitmapCache _sourceCache = new();
+    private readonly StampedBitmapCache _previewCache = new();
+    private readonly StampedBitmapCache _sourceCache = new();
     private readonly ConcurrentDictionary<string, (int W, int H)> _nativeSizes = new();
     private readonly SingleFlight<DecodedImage> _previewFlight = new();
     private readonly SingleFlight<DecodedImage> _fullFlight = new();
@@ -79,12 +79,18 @@ internal sealed class ImageDecodePipeline
 
     public CancellationToken ReplacePrefetchToken() => CtsExt.Replace(ref _prefetchCts).Token;
 
+    /// <summary>Cancels the running prefetch window (and the work tied to its token).</summary>
+    public void CancelPreloadWindow() => CtsExt.Clear(ref _prefetchCts);
+
     public bool TryGetPreview(string path, out BitmapSource bitmap) => _previewCache.TryGet(path, out bitmap);
+
+    /// <summary>The cached full-resolution decode, if any.</summary>
+    public bool TryGetDecoded(string path, out BitmapSource bitmap) => _sourceCache.TryGet(path, out bitmap);
 
     private Task<DecodedImage> DecodePreviewAsync(ImageEntry entry, string phase) =>
         _previewFlight.RunAsync(entry.Path, async () =>
         {
-            // The generation is captured before decoding so that TryInstall can reject this result
+            // The generation is captured before decoding so that TryAdd can reject this result
             // if the cache was cleared or bumped while the decode was in flight.
             int cacheGeneration = _previewCache.Generation;
             var decodeClock = Stopwatch.StartNew();
@@ -99,7 +105,7 @@ internal sealed class ImageDecodePipeline
             PerfLog.DecodeCompleted(phase, entry.Path, (long)decodeClock.Elapsed.TotalMilliseconds, decoded.PixelWidth, decoded.PixelHeight, false);
             // The follow-up work runs only when this result actually entered the cache. A stale
             // generation skips the source-cache check, the native-size record and the trim.
-            if (_previewCache.TryInstall(entry.Path, bitmap, stamp, cacheGeneration))
+            if (_previewCache.TryAdd(entry.Path, bitmap, stamp, cacheGeneration))
             {
                 // a changed file invalidates the full-res copy decoded from the old content
                 if (stamp.IsKnown && _sourceCache.TryGetStamp(entry.Path, out FileStamp sourceStamp) && sourceStamp != stamp)
@@ -227,11 +233,11 @@ internal sealed class ImageDecodePipeline
     {
         // Checked both now and when the debounce fires, because the preview may have been cached
         // in between.
-        if (_previewCache.Contains(entry.Path)) return;
+        if (_previewCache.ContainsKey(entry.Path)) return;
         if (!IncludeCloudOnly && entry.IsCloudOnly) return;
         _gridPreloadDebounce.Schedule(async _ =>
         {
-            if (_previewCache.Contains(entry.Path)) return;
+            if (_previewCache.ContainsKey(entry.Path)) return;
             await DecodePreviewAsync(entry, "preload_grid");
         });
     }
@@ -254,7 +260,7 @@ internal sealed class ImageDecodePipeline
                 return;
             }
             var candidates = nav.PreloadWindow(_preloadBudget)
-                .Where(e => !_previewCache.Contains(e.Path))
+                .Where(e => !_previewCache.ContainsKey(e.Path))
                 .Where(e => IncludeCloudOnly || !e.IsCloudOnly)
                 .Where(e => !SupportedFormats.IsHeif(e.Extension))
                 .ToList();
@@ -319,7 +325,7 @@ internal sealed class ImageDecodePipeline
                 var decodeClock = Stopwatch.StartNew();
                 DecodedImage full = await _decoder.DecodeAsync(source, null, default);
                 PerfLog.DecodeCompleted("full", entry.Path, (long)decodeClock.Elapsed.TotalMilliseconds, full.PixelWidth, full.PixelHeight, false);
-                if (_sourceCache.TryInstall(entry.Path, (BitmapSource)full.NativeSource, stamp, cacheGeneration))
+                if (_sourceCache.TryAdd(entry.Path, (BitmapSource)full.NativeSource, stamp, cacheGeneration))
                     TrimSourceCache(entry.Path);
                 return full;
             });
@@ -373,7 +379,7 @@ internal sealed class ImageDecodePipeline
     /// <summary>Re-decodes a cached preview when the file on disk changed since it was cached.</summary>
     public async Task RevalidateAsync(ImageEntry entry, CancellationToken ct, Action<BitmapSource, ImageEntry, int, int> onRevalidated)
     {
-        if (!_previewCache.Contains(entry.Path)) return;
+        if (!_previewCache.ContainsKey(entry.Path)) return;
         if (!_previewCache.TryGetStamp(entry.Path, out FileStamp cachedStamp)) return;
         int cacheGeneration = _previewCache.Generation;
         string source = RenderBinding.DecodeSourceFor(entry);
@@ -392,7 +398,7 @@ internal sealed class ImageDecodePipeline
             var bitmap = (BitmapSource)decoded.NativeSource;
             // Replace fails if the cache generation changed during the decode. In that case the
             // callback is not raised.
-            if (!_previewCache.Replace(entry.Path, bitmap, current, cacheGeneration)) return;
+            if (!_previewCache.Set(entry.Path, bitmap, current, cacheGeneration)) return;
             RecordNativeSize(entry.Path, entry.DisplayExtension, source, decoded);
             await _dispatcher.InvokeAsync(() =>
             {
@@ -408,7 +414,7 @@ internal sealed class ImageDecodePipeline
 
     public void PublishPreview(string path, BitmapSource bitmap, FileStamp stamp, int nativeWidth, int nativeHeight)
     {
-        if (!_previewCache.TryInstall(path, bitmap, stamp, _previewCache.Generation)) return;
+        if (!_previewCache.TryAdd(path, bitmap, stamp, _previewCache.Generation)) return;
         if (nativeWidth > 0 && nativeHeight > 0)
             _nativeSizes[path] = (nativeWidth, nativeHeight);
     }
@@ -417,7 +423,7 @@ internal sealed class ImageDecodePipeline
     {
         _sourceCache.Remove(path);
         _nativeSizes.TryRemove(path, out _);
-        _previewCache.Replace(path, bitmap, stamp, _previewCache.Generation);
+        _previewCache.Set(path, bitmap, stamp, _previewCache.Generation);
     }
 
     /// <summary>Rotates the cached bitmaps by 90 degrees (EXIF orientation 6 or 8).</summary>
@@ -432,14 +438,14 @@ internal sealed class ImageDecodePipeline
             _nativeSizes[path] = (size.H, size.W);
     }
 
-    private static void RotateCachedBitmap(SourceBitmapCache cache, string path, int orientation, FileStamp stamp)
+    private static void RotateCachedBitmap(StampedBitmapCache cache, string path, int orientation, FileStamp stamp)
     {
         if (!cache.TryGet(path, out BitmapSource bitmap)) return;
         BitmapSource rotated = OrientationHelper.Apply(bitmap, orientation);
         // Frozen so the rotated bitmap can be read from threads other than the one that created
         // it.
         if (!rotated.IsFrozen) rotated.Freeze();
-        cache.Replace(path, rotated, stamp, cache.Generation);
+        cache.Set(path, rotated, stamp, cache.Generation);
     }
 
     public void Restamp(string path, FileStamp oldStamp, FileStamp newStamp)
@@ -447,8 +453,8 @@ internal sealed class ImageDecodePipeline
         // Identical stamps need no work. Otherwise both caches update only entries still holding
         // the old stamp.
         if (oldStamp == newStamp) return;
-        _previewCache.Restamp(path, oldStamp, newStamp);
-        _sourceCache.Restamp(path, oldStamp, newStamp);
+        _previewCache.TryUpdateStamp(path, oldStamp, newStamp);
+        _sourceCache.TryUpdateStamp(path, oldStamp, newStamp);
     }
 
     private void RecordNativeSize(string key, string displayExtension, string source, DecodedImage decoded)
