@@ -17,10 +17,9 @@ public partial class AboutWindow : Window
         InitializeComponent();
         DarkTitleBar.Attach(this);
         VersionText.Text = S.About_VersionPrefix + UpdateChecker.Display(UpdateChecker.CurrentVersion());
-        // The year of the build, the holder as the assembly names its company.
-        var asm = typeof(AboutWindow).Assembly;
-        CopyrightText.Text = string.Format(S.About_Copyright_Fmt, File.GetLastWriteTime(asm.Location).Year,
-            asm.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company);
+        // The year of the build (the exe's date), the holder as the assembly names its company.
+        CopyrightText.Text = string.Format(S.About_Copyright_Fmt, File.GetLastWriteTime(Environment.ProcessPath!).Year,
+            typeof(AboutWindow).Assembly.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company);
         ShowLicense();
     }
 
