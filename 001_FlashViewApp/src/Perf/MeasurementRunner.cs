@@ -190,7 +190,7 @@ public static class MeasurementRunner
             progress?.Report($"Stage 0 ({sample.Count} Bilder)...");
 
             var stage0CacheDir = Path.Combine(tempBase, "stage0");
-            var stage0Cache = new ThumbnailCacheService(stage0CacheDir, maxEdge: ThumbEdge);
+            var stage0Cache = new ThumbCache(stage0CacheDir, ThumbEdge);
 
             var stage0Samples = new List<double>(sample.Count);
             var dims = new List<(int W, int H)>(sample.Count);
@@ -210,7 +210,7 @@ public static class MeasurementRunner
                 {
                     // Passing a default FileStamp to a fresh per-run cache means each call times a
                     // cold thumbnail build and not a cache hit.
-                    var result = stage0Cache.GetOrCreate(entry.Path, true, default(FileStamp));
+                    var result = stage0Cache.GetThumb(entry.Path, true, default(FileStamp));
                     var elapsed = ElapsedMs(t);
                     stage0Samples.Add(elapsed);
                     dims.Add((result.NativeW, result.NativeH));
@@ -273,7 +273,7 @@ public static class MeasurementRunner
 
             // --- Parallel thumbnail pass over all entries ---
             progress?.Report($"Worker-Simulation ({entries.Count} Bilder)...");
-            var workerCache = new ThumbnailCacheService(Path.Combine(tempBase, "worker"), maxEdge: ThumbEdge);
+            var workerCache = new ThumbCache(Path.Combine(tempBase, "worker"), ThumbEdge);
             // The worker leaves two cores free, but always uses between 2 and 12 threads; 16 cores
             // give 12, and 4 cores give 2.
             var bSlots = Math.Clamp(systemInfo.ProcessorCount - 2, 2, 12);
@@ -289,7 +289,7 @@ public static class MeasurementRunner
                 {
                     // A file that fails in the parallel pass is skipped. It still counts in
                     // ThumbnailsPerSec, because that rate divides by entries.Count.
-                    try { workerCache.GetOrCreate(e.Path, true, default(FileStamp)); }
+                    try { workerCache.GetThumb(e.Path, true, default(FileStamp)); }
                     catch { }
                 });
             }, ct).ConfigureAwait(false);
