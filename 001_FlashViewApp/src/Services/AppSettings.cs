@@ -66,6 +66,8 @@ public sealed class AppSettings
     public List<string> ExportTargets { get; set; } = [];
     /// <summary>Most recent first.</summary>
     public List<string> CopyTargets { get; set; } = [];
+    /// <summary>Library roots opened, most recent first.</summary>
+    public List<string> RecentRoots { get; set; } = [];
     public bool CopyVerify { get; set; } = true;
 
     public bool SecondaryDisplayActive { get; set; }
@@ -117,6 +119,8 @@ public sealed class AppSettings
     public void TouchExportTarget(string path) => Touch(ExportTargets, path);
 
     public void TouchCopyTarget(string path) => Touch(CopyTargets, path);
+
+    public void TouchRecentRoot(string path) => Touch(RecentRoots, path);
 
     /// <summary>Never null: a root without saved prefs gets empty ones.</summary>
     public RootPrefs GetPrefsForRoot(string rootPath)

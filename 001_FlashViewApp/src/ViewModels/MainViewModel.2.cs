@@ -253,7 +253,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
     {
         // With the grid filling the only display there is no loupe to revalidate.
         if (_isGridMode && !_isSecondaryDisplayActive) return;
-        _preloader.StartLoupeRevalidate(cur, ct, (bmp, entry, pw, ph) =>
+        _ = _preloader.RevalidateAsync(cur, ct, (bmp, entry, pw, ph) =>
         {
             // The result is discarded if the user has moved to another image.
             if (!string.Equals(_nav.Current?.Path, entry.Path, StringComparison.OrdinalIgnoreCase)) return;
@@ -334,9 +334,10 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
 
         // Returns a fresh token. Every callback below is tied to it, and the previous image's work
         // is cancelled.
-        var ct = _preloader.Invalidate();
+        _preloader.MarkNavigation();
+        var ct = _preloader.ReplacePrefetchToken();
 
-        if (_preloader.TryGetQuick(cur.Path, out var cached))
+        if (_preloader.TryGetPreview(cur.Path, out var cached))
         {
             _isDecodeFailed = false;
             _isCodecMissing = false;
@@ -401,7 +402,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
                 StartStage0DiskFallback(cur);
             }
 
-            _preloader.StartFreshDecode(cur, ct,
+            _ = _preloader.PreloadUpscaleAsync(cur, ct,
                 (bmp, entry, elapsed, pw, ph) =>
                 {
                     if (string.Equals(_nav.Current?.Path, entry.Path, StringComparison.OrdinalIgnoreCase))
@@ -437,7 +438,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
                     OnChanged(nameof(EmptyHintVisibility));
                     ReleaseNavThrottle();
                 },
-                onFromCache: (bmp, entry, pw, ph) =>
+                onCachedReady: (bmp, entry, pw, ph) =>
                 {
                     if (!string.Equals(_nav.Current?.Path, entry.Path, StringComparison.OrdinalIgnoreCase)) return;
                     SetCurrent(bmp, entry, fromCache: true);
@@ -445,7 +446,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
                 });
         }
 
-        _preloader.StartPreloadWindow(_nav, ct);
+        _ = _preloader.PrefetchWindow(_nav, ct);
         // Thumbnails are warmed for the three images on each side of the current one.
         _thumbnails.ApplyEntries(_nav.PreloadWindow(3), ct);
     }

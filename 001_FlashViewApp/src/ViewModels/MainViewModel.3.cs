@@ -11,7 +11,7 @@ using FlashView.Core.Navigation;
 namespace FlashView.App.ViewModels;
 
 /// <summary>The single view-model driving the viewer: navigation, current-image loading, thumbnails, chrome state.</summary>
-public sealed partial class MainViewModel : ViewModelBase, Services.ISlideshowHost, Services.IGridSelectionHost, Services.IRootPrefsHost
+public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGridSelectionHost, IRootPrefsHost
 {
     /// <summary>
     /// Pops the newest entry (the front of the list) and applies it; an empty stack does nothing.
@@ -37,7 +37,7 @@ public sealed partial class MainViewModel : ViewModelBase, Services.ISlideshowHo
                 // Updates the review store and any loaded thumbnail together, so grid tiles show
                 // the restored values without a reload.
                 _reviews.Set(kv.Key, kv.Value);
-                if (_thumbnails.TryGet(kv.Key, out var t)) t.Review = kv.Value;
+                if (_thumbnails.TryGetItem(kv.Key, out var t)) t.Review = kv.Value;
             }
 
             // Auch die Mehrfachauswahl des Snapshots wiederherstellen.
@@ -61,7 +61,7 @@ public sealed partial class MainViewModel : ViewModelBase, Services.ISlideshowHo
                 if (_filtered.Count != beforeCount)
                 {
                     _gridDirty = true;
-                    if (_isGridMode) { LoadThumbnailsAsync(Services.RebuildStrategy.Merge); _thumbnails.ApplyReviews(_reviews); }
+                    if (_isGridMode) { LoadThumbnailsAsync(RebuildStrategy.Merge); _thumbnails.ApplyReviews(_reviews); }
                 }
             }
             else if (focusPath is not null && !string.Equals(beforePath, focusPath, StringComparison.OrdinalIgnoreCase))
@@ -134,14 +134,14 @@ public sealed partial class MainViewModel : ViewModelBase, Services.ISlideshowHo
     /// Zero or negative stars clear the rating. Values above 5 are clamped by WithRating, e.g. 7
     /// stores 5.
     /// </summary>
-    private void SetRating(int stars) => Mutate(r => WithRating(r, stars), stars <= 0 ? Localization.L.S.Verb_ClearRating : string.Format(Localization.L.S.Verb_Rate_Fmt, stars), committed: true);
-    private void SetColorLabel(string color) => Mutate(r => WithColorLabel(r, color), string.IsNullOrEmpty(color) ? Localization.L.S.Verb_ClearLabel : string.Format(Localization.L.S.Verb_Label_Fmt, LocalizeColor(color)), committed: true);
-    private void TogglePick() => Mutate(WithPickToggled, Localization.L.S.Verb_Pick, committed: true);
-    private void ToggleReject() => Mutate(WithRejectToggled, Localization.L.S.Verb_Reject, committed: true);
+    private void SetRating(int stars) => Mutate(r => WithRating(r, stars), stars <= 0 ? Localization.L.S.Verb_ClearRating : string.Format(Localization.L.S.Verb_Rate_Fmt, stars), advance: true);
+    private void SetColorLabel(string color) => Mutate(r => WithColorLabel(r, color), string.IsNullOrEmpty(color) ? Localization.L.S.Verb_ClearLabel : string.Format(Localization.L.S.Verb_Label_Fmt, LocalizeColor(color)), advance: true);
+    private void TogglePick() => Mutate(WithPickToggled, Localization.L.S.Verb_Pick, advance: true);
+    private void ToggleReject() => Mutate(WithRejectToggled, Localization.L.S.Verb_Reject, advance: true);
     /// <summary>
     /// Keeps the rating and color label and drops only pick and reject.
     /// </summary>
-    private void ClearFlags() => Mutate(r => new ReviewMetadata { Rating = r.Rating, ColorLabel = r.ColorLabel, IsPicked = null, IsRejected = null }, Localization.L.S.Verb_ClearFlags, committed: true);
+    private void ClearFlags() => Mutate(r => new ReviewMetadata { Rating = r.Rating, ColorLabel = r.ColorLabel, IsPicked = null, IsRejected = null }, Localization.L.S.Verb_ClearFlags, advance: true);
 
     /// <summary>Kopiert das aktuelle Bild in die Windows-Zwischenablage.</summary>
     private async Task CopyImageAsync()
@@ -285,7 +285,7 @@ public sealed partial class MainViewModel : ViewModelBase, Services.ISlideshowHo
     {
         // The source decode runs first, so the upgrade below compares against the refreshed base.
         if (needsSourceDecode)
-            await RefreshCurrentDecodeAsync(entry, renderEditBase: true);
+            await RefreshCurrentDecodeAsync(entry, true);
         await UpgradeEditBaseAsync(entry);
     }
 
@@ -432,7 +432,7 @@ public sealed partial class MainViewModel : ViewModelBase, Services.ISlideshowHo
         // refresh.
         if (_editTouchedPaths.Count > 0)
         {
-            _thumbnails.Invalidate(_editTouchedPaths);
+            _thumbnails.EvictPaths(_editTouchedPaths);
             _editTouchedPaths.Clear();
             _gridDirty = true;
         }
@@ -599,7 +599,7 @@ public sealed partial class MainViewModel : ViewModelBase, Services.ISlideshowHo
         var choice = HasUnsavedEditChanges && ConfirmDiscardEditRequested is { } confirm
             ? confirm()
             : EditExitChoice.Discard;
-        if (choice == EditExitChoice.Cancel) return false;
+        if (choice == EditExitChoice.Stay) return false;
         // Clearing this keeps the exit in loupe view instead of returning to the grid.
         _editReturnToGrid = false;
         if (choice == EditExitChoice.Save)

@@ -256,7 +256,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         EditCropResetRequested?.Invoke();
         // Preloaded and thumbnail copies are rotated too, so navigation does not show the old
         // orientation.
-        _preloader.RotateDecodedFor(path, clockwise);
+        _preloader.RotateCached(path, clockwise);
         _thumbnails.RefreshAfterRotate(new[] { path });
         // The cached full decode carries the old orientation and is dropped.
         _editFullDecode = null;

@@ -67,9 +67,9 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
 
         // A JPEG only needs its orientation entry cleared, while a RAW needs its whole embedded
         // preview dropped.
-        if (jpeg) _thumbCache?.InvalidateOrientation(path);
+        if (jpeg) _thumbCache?.Remove(path);
         // RAW-Vorschaubilder sind eingebettete JPEGs (TIFF-IFD0-Orientation).
-        else _thumbCache?.InvalidateRawPreview(path);
+        else _thumbCache?.Remove(path);
         // This runs only after the source was turned. A failure here is logged but does not make
         // the rotation fail.
         RotateRenderAlongside(renderPath, clockwise);
@@ -93,7 +93,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
             AppLog.Warn("Rotate: Render nicht mitgedreht: " + renderPath + ": " + error);
             return;
         }
-        _thumbCache?.InvalidateOrientation(renderPath);
+        _thumbCache?.Remove(renderPath);
     }
 
     /// Rotiert die Auswahl im Raster (ohne Auswahl die aktuelle Datei) um ein Viertel.
@@ -136,7 +136,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
 
         // Thumbnails are dropped and reloaded. Then the preloader turns its cached bitmaps in
         // memory instead of decoding them again, and only after that the thumb pipeline restarts.
-        _thumbnails.InvalidatePaths(touched);
+        _thumbnails.EvictPaths(touched);
         _thumbnails.ReloadPaths(touched);
         foreach (var path in touched)
             _preloader.RotateCached(path, clockwise);
@@ -213,7 +213,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         // discards changes.
         if (!_awaitsSourceDecode) return;
         AwaitsSourceDecode = false;
-        if (_isEditMode) ExitEditMode(keepChanges: false);
+        if (_isEditMode) ExitEditMode(false);
     }
 
     /// Zuschnitt-Modus aktiv.
@@ -438,7 +438,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         if (idx < 0) return;
         _nav.MoveTo(idx);
         BeginNavSession();
-        ApplyCurrent(recenter: false, reason: "GoToPath");
+        ApplyCurrent(false);
     }
 
     /// Beobachtet den geladenen Ordner auf Änderungen; ohne Ordner wird kein Watcher angelegt.
@@ -472,8 +472,8 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
                 return;
             // A non-PSD change drops its thumbnail and the whole preloader cache, then merges new
             // files.
-            _thumbnails.InvalidatePaths(new[] { psdPath });
-            _preloader.InvalidateAll();
+            _thumbnails.EvictPaths(new[] { psdPath });
+            _preloader.Reset();
             StatusLeft = string.Format(L.S.Status_PsdUpdated_Fmt, name);
             await MergeNewFilesAsync().ConfigureAwait(true);
             return;
@@ -504,8 +504,8 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         }
 
         // Both the PSD and its flat version get new thumbnails.
-        _thumbnails.InvalidatePaths(new[] { psdPath, ExternalEditNaming.BakeName(psdPath) });
-        _preloader.InvalidateAll();
+        _thumbnails.EvictPaths(new[] { psdPath, ExternalEditNaming.BakeName(psdPath) });
+        _preloader.Reset();
         StatusLeft = string.Format(L.S.Status_PsdUpdated_Fmt, name);
         await MergeNewFilesAsync().ConfigureAwait(true);
     }
@@ -717,7 +717,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
             return;
         }
         // Edit mode is left before the save task starts. The task is kept so callers can await it.
-        ExitEditMode(keepChanges: true);
+        ExitEditMode(true);
         var save = FinishLivingEditAsync(job);
         LastLivingEditSave = save;
         await save;

@@ -80,7 +80,7 @@ public sealed partial class MainViewModel
         ExitEditMode(false);
         if (entry is null) return;
 
-        if (_preloader.TryGet(entry.Path, out var cached))
+        if (_preloader.TryGetPreview(entry.Path, out var cached))
         {
             CurrentImage = cached;
             UpdateHistogram();
@@ -111,7 +111,7 @@ public sealed partial class MainViewModel
             var bmp = (BitmapSource)decoded.NativeSource;
             await _dispatcher.InvokeAsync(() =>
             {
-                _preloader.Store(entry.Path, bmp, stamp);
+                _preloader.ReplacePreview(entry.Path, bmp, stamp);
                 // The cache is filled either way. The image is shown only if edit mode was not
                 // re-entered and the same image is still current after the decode.
                 if (_isEditMode) return;
@@ -214,7 +214,7 @@ public sealed partial class MainViewModel
             var bmp = (BitmapSource)decoded.NativeSource;
             // The render is cached under the source path, so later lookups for the original get
             // the edited look.
-            await _dispatcher.InvokeAsync(() => _preloader.Store(job.Entry.Path, bmp, stamp));
+            await _dispatcher.InvokeAsync(() => _preloader.ReplacePreview(job.Entry.Path, bmp, stamp));
             return bmp;
         }
         catch (Exception ex)
@@ -479,7 +479,7 @@ public sealed partial class MainViewModel
 
         // Only the touched paths lose thumbnails, but the whole preloader is cleared.
         _thumbnails.EvictPaths(touched);
-        _preloader.InvalidateAll();
+        _preloader.Reset();
         await NoteFilesChangedAsync();
         // The grid shows no decoded image, so no refresh is needed there.
         if (_isGridMode) return;
@@ -530,7 +530,7 @@ public sealed partial class MainViewModel
         });
 
         _thumbnails.EvictPaths(targets.Select(e => e.Path).ToList());
-        _preloader.InvalidateAll();
+        _preloader.Reset();
         await NoteFilesChangedAsync();
 
         if (!_isGridMode)

@@ -109,7 +109,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
                 var recipe = (existing ?? EditRecipe.Empty(Path.GetFileName(path))) with
                 {
                     Grade = isDevelop ? rawGrade : grade,
-                    Raw = isDevelop ? ApplyLookToRawSettings(existing?.Raw, snap) : existing?.Raw,
+                    Raw = isDevelop ? LivingRawDevelop(existing?.Raw, ref snap) : existing?.Raw,
                 };
                 string target = Path.Combine(Path.GetDirectoryName(path) ?? ".", recipe.Target);
                 // A new recipe must not overwrite an unrelated file that already holds the target
@@ -176,7 +176,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         bool exifTurnedOn = updated.ExifEnabled && !Settings.ExifEnabled;
         Settings.ExifEnabled = updated.ExifEnabled;
         Settings.DefaultSortMode = CoerceSortMode(updated.DefaultSortMode);
-        _thumbCache?.SetExifEnabled(updated.ExifEnabled);
+        _thumbCache?.PersistExif = updated.ExifEnabled;
         Settings.Save();
         OnChanged("ExifEnabled");
 
@@ -211,17 +211,17 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
 
         if (cacheBaseChanged)
         {
-            _thumbCache?.UpdateCacheBase(updated.ResolvedCacheBase);
+            _thumbCache?.SetRoot(updated.ResolvedCacheBase);
             _ratingsCache?.UpdateCacheBase(updated.ResolvedCacheBase);
             _exifStore.UpdateCacheBase(updated.ResolvedCacheBase);
         }
         if (thumbEdgeChanged)
-            _thumbCache?.SetThumbEdge(updated.ThumbEdge);
+            _thumbCache?.SetEdge(updated.ThumbEdge);
 
         // Preloader and thumbnails are cleared before the restart so no images from the old cache
         // or size remain.
-        _preloader.Clear();
-        await _thumbnails.ClearAsync();
+        _preloader.Reset();
+        await _thumbnails.ClearAllAsync();
         RestartThumbPipelineAfterCacheInvalidation();
     }
 

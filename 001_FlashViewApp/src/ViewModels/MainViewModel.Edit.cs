@@ -617,7 +617,7 @@ namespace FlashView.App.ViewModels
             {
                 return Task.CompletedTask;
             }
-            return ApplyGradeSnapshotToSelectionAsync(FromData(preset.Grade));
+            return ApplyLookToSelectionAsync(FromData(preset.Grade));
         }
 
         public bool CanApplyToSelection
@@ -955,7 +955,7 @@ namespace FlashView.App.ViewModels
             {
                 return Task.CompletedTask;
             }
-            return ApplyGradeSnapshotToSelectionAsync(snapshot);
+            return ApplyLookToSelectionAsync(snapshot);
         }
     }
 }

@@ -1,3 +1,4 @@
+using FlashView.App.Controls;
 using FlashView.App.Services;
 using FlashView.Core.Abstractions;
 using FlashView.Core.Domain;
@@ -38,11 +39,11 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
 
 	private IImageDecoder _decoder;
 
-	private PreviewPreloader _preloader;
+	private ImageDecodePipeline _preloader;
 
-	private ThumbnailLoader _thumbnails;
+	private ThumbnailCache _thumbnails;
 
-	private ThumbnailDiskCache _thumbCache;
+	private ThumbCache _thumbCache;
 
 	private RatingsCache _ratingsCache;
 
@@ -410,17 +411,17 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
 	{
 		get
 		{
-			return _preloader.GetScreenFitWidth();
+			return _preloader.MaxDecodeDimensionPx;
 		}
 		set
 		{
-			_preloader.SetScreenFitWidth(value);
+			_preloader.MaxDecodeDimensionPx = value;
 		}
 	}
 
-	public int PreviewCacheCount => _preloader.GetPreviewCacheCount();
+	public int PreviewCacheCount => _preloader.PreviewCacheCount;
 
-	public int FullResCacheCount => _preloader.GetFullResCacheCount();
+	public int FullResCacheCount => _preloader.SourceCacheCount;
 
 	private readonly List<ImageEntry> _entries = new List<ImageEntry>();
 
@@ -573,7 +574,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
 		WpfDispatcher dispatcherAdapter = new WpfDispatcher(dispatcher);
 		RootPrefs = new RootPrefsService(this, Settings);
 		RatingsCache cache = new RatingsCache(cacheBase, clock);
-		ThumbnailDiskCache thumbUiCache = new ThumbnailDiskCache(cacheBase, Settings.ThumbEdge);
+		ThumbCache thumbUiCache = new ThumbCache(cacheBase, Settings.ThumbEdge);
 		WicJpegDecoder decoder = new WicJpegDecoder();
 		// Review writes go through the ratings cache and read the color-label format through a
 		// lambda. That way, a format change in Settings takes effect without rebuilding the store.
@@ -588,7 +589,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
 	/// from disk. A missing EXIF reader or incremental scanner falls back to a default, with the
 	/// incremental scanner wrapping the given folder scanner. The ratings cache can stay null.
 	/// </summary>
-	internal MainViewModel(Dispatcher dispatcher, IFolderScanner scanner, IClipboardService clipboard, IImageDecoder decoder, IReviewSink reviews, ThumbnailDiskCache thumbCache, RatingsCache? ratingsCache = null, IExifReader? exifReader = null, IIncrementalScanner? incrementalScanner = null, IPresetPersistence? presetPersistence = null)
+	internal MainViewModel(Dispatcher dispatcher, IFolderScanner scanner, IClipboardService clipboard, IImageDecoder decoder, IReviewSink reviews, ThumbCache thumbCache, RatingsCache? ratingsCache = null, IExifReader? exifReader = null, IIncrementalScanner? incrementalScanner = null, IPresetPersistence? presetPersistence = null)
 	{
 		Settings = new AppSettings();
 		_presetPersistence = presetPersistence;
