@@ -451,18 +451,11 @@ public sealed partial class MainViewModel
         return mode == SortMode.DateTakenAsc ? SortMode.DateAsc : SortMode.DateDesc;
     }
 
-    /// <summary>
-    /// The visible list: the entries that pass <paramref name="matches"/>, in the order of
-    /// <paramref name="mode"/>, grouped by shoot below <paramref name="root"/> when asked.
-    /// </summary>
-    internal static List<ImageEntry> FilterAndSort(IEnumerable<ImageEntry> entries, Func<ImageEntry, bool> matches, SortMode mode,
-        string? root, bool groupByShoot, int shootDepth, IReviewSink reviews, Func<ImageEntry, DateTime?>? exifDate)
-        => ImageSorter.Sort(entries.Where(matches), mode, root, groupByShoot, shootDepth, e => reviews.GetCached(e.Path), exifDate).ToList();
-
     /// <summary>Filters and sorts the entries again; the navigator keeps <paramref name="focusPath"/>.</summary>
     private void RebuildNav(string? focusPath)
     {
-        _filtered = FilterAndSort(_entries, Filter.Matches, _sortMode, _rootPath, GroupByShoot, _shootDepth, _reviews, e => GetExifValues(e)?.DateTaken);
+        _filtered = ImageSorter.Sort(_entries.Where(Filter.Matches), _sortMode, _rootPath, GroupByShoot, _shootDepth,
+            e => _reviews.GetCached(e.Path), e => GetExifValues(e)?.DateTaken).ToList();
         var index = focusPath is null ? -1 : IndexInFiltered(focusPath);
         _nav = new ImageNavigator(_filtered, Math.Max(0, index));
         Slideshow.ResyncAfterRebuild();
