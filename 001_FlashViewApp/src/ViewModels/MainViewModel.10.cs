@@ -228,8 +228,10 @@ public sealed partial class MainViewModel
         var key = FolderCacheKey(path, _recursive);
         if (_folderCache.TryGetValue(key, out var cached))
         {
+            IsLoading = false;
             ShowEntries(cached, selectPath, RebuildStrategy.Replace);
             StatusLeft = string.Format(L.S.Status_ImagesCached_Fmt, _entries.Count);
+            if (selectPath is null) RootPrefs.ApplyForRoot(path);
             await PrefetchReviewsAsync(ct);
             RescanCurrentFolderFilesOnly();
             return;
@@ -313,7 +315,7 @@ public sealed partial class MainViewModel
         _entries.AddRange(entries.Where(e => !_deletedDuringScan.Contains(e.Path)));
         _exifEntriesGen++;
         SyncLivingEditView();
-        if (Settings.ExifEnabled) LoadExifCatalogs();
+        if (Settings.ExifEnabled) _ = LoadExifCatalogsAsync();
         RebuildNav(focusPath ?? before);
         NotifyListingChanged();
         if (_isGridMode) _ = LoadThumbnailsAsync(strategy);
@@ -621,19 +623,22 @@ public sealed partial class MainViewModel
         }
     }
 
-    /// <summary>Loads the stored EXIF of the listed folders, for the filter and the date-taken sort.</summary>
-    private void LoadExifCatalogs()
+    /// <summary>
+    /// Loads the stored EXIF of the listed folders off the UI thread, for the filter and the
+    /// date-taken sort, which is applied again once they are in.
+    /// </summary>
+    private async Task LoadExifCatalogsAsync()
     {
-        foreach (var folder in _entries.Select(e => e.FolderPath).Distinct(StringComparer.OrdinalIgnoreCase))
-            _exifStore.EnsureLoaded(folder);
+        var folders = _entries.Select(e => e.FolderPath).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        await Task.Run(() =>
+        {
+            foreach (var folder in folders) _exifStore.EnsureLoaded(folder);
+        });
+        if (SortNeedsExifDate(_sortMode)) Resort();
     }
 
-    /// <summary>EXIF was switched on: the disk cache keeps what thumbnails read from now on.</summary>
-    private void SyncExifCacheAtCommit()
-    {
-        _thumbCache.PersistExif = Settings.ExifEnabled;
-        if (Settings.ExifEnabled) LoadExifCatalogs();
-    }
+    /// <summary>EXIF was switched on: the listed folders' stored EXIF is loaded.</summary>
+    private void SyncExifCacheAtCommit() => _ = LoadExifCatalogsAsync();
 
     /// <summary>Fills the EXIF filter's lists from the stored EXIF of the listed images.</summary>
     public void RefreshExifFacets()

@@ -56,7 +56,6 @@ public sealed partial class MainViewModel
         _ratingsCache = ratingsCache;
         _exifReader = exifReader;
         _exifStore = new ExifStore(Settings.ResolvedCacheBase);
-        _thumbCache.PersistExif = Settings.ExifEnabled;
         _preloader = new ImageDecodePipeline(ui, clock, sys, decoder);
         _preloader.FullResDelivered += RaiseFullResReady;
         _thumbnails = new ThumbnailCache(ui, clock, sys, new ThumbnailBackend(thumbCache, _exifStore, Settings), reviews);
