@@ -320,7 +320,8 @@ public sealed partial class MainViewModel
         NotifyListingChanged();
         if (_isGridMode) _ = LoadThumbnailsAsync(strategy);
         else _gridDirty = true;
-        if (_nav.Current is null || !string.Equals(_nav.Current.Path, before, StringComparison.OrdinalIgnoreCase)) ApplyCurrent();
+        if (IsCompareMode) ResyncCompareAfterRebuild();
+        else if (_nav.Current is null || !string.Equals(_nav.Current.Path, before, StringComparison.OrdinalIgnoreCase)) ApplyCurrent();
         else StatusLeft = BuildStatusLeft(_nav.Current);
     }
 

@@ -173,7 +173,7 @@ public sealed partial class MainViewModel
         }
         _compare = cursor;
         _nav.Reposition(cursor.Candidate);
-        ApplyCurrent();
+        if (!string.Equals(_nav.Current?.Path, _stagePath, StringComparison.OrdinalIgnoreCase)) ApplyCurrent();
         ApplyCompareCursor();
     }
 
