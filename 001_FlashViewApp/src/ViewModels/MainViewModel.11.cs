@@ -57,14 +57,21 @@ public sealed partial class MainViewModel
         }
         if (Slideshow.IsActive) Slideshow.Exit();
         if (_isGridMode) IsGridMode = false;
-        // The current image becomes the reference; the candidate starts beside it, after it
-        // unless it is the last one.
-        var start = new CompareCursor(_nav.CurrentIndex, _nav.CurrentIndex);
-        var cursor = CompareNavigation.StepCandidate(start, 1, _filtered.Count);
-        if (cursor == start) cursor = CompareNavigation.StepCandidate(start, -1, _filtered.Count);
-        _compare = cursor;
+        // The current image becomes the reference.
+        _compare = CursorAt(_nav.CurrentIndex);
         NotifyCompareChanged();
         ApplyCompareCursor();
+    }
+
+    /// <summary>
+    /// The cursor pinned at <paramref name="reference"/> with the candidate after it, or before it
+    /// at the end of the list.
+    /// </summary>
+    private CompareCursor CursorAt(int reference)
+    {
+        var start = new CompareCursor(reference, reference);
+        var cursor = CompareNavigation.StepCandidate(start, 1, _filtered.Count);
+        return cursor == start ? CompareNavigation.StepCandidate(start, -1, _filtered.Count) : cursor;
     }
 
     private void ExitCompare()
@@ -164,13 +171,7 @@ public sealed partial class MainViewModel
             ApplyCurrent();
             return;
         }
-        var cursor = new CompareCursor(reference, _nav.CurrentIndex);
-        if (cursor.Candidate == reference)
-        {
-            var start = cursor;
-            cursor = CompareNavigation.StepCandidate(start, 1, _filtered.Count);
-            if (cursor == start) cursor = CompareNavigation.StepCandidate(start, -1, _filtered.Count);
-        }
+        var cursor = _nav.CurrentIndex == reference ? CursorAt(reference) : new CompareCursor(reference, _nav.CurrentIndex);
         _compare = cursor;
         _nav.Reposition(cursor.Candidate);
         if (!string.Equals(_nav.Current?.Path, _stagePath, StringComparison.OrdinalIgnoreCase)) ApplyCurrent();
@@ -206,10 +207,7 @@ public sealed partial class MainViewModel
     private void PromoteCandidate()
     {
         if (_compare is not { } cursor) return;
-        var start = new CompareCursor(cursor.Candidate, cursor.Candidate);
-        var next = CompareNavigation.StepCandidate(start, 1, _filtered.Count);
-        if (next == start) next = CompareNavigation.StepCandidate(start, -1, _filtered.Count);
-        _compare = next;
+        _compare = CursorAt(cursor.Candidate);
         ApplyCompareCursor();
     }
 
