@@ -68,6 +68,7 @@ public partial class MainWindow : Window
             else
                 RestoreInputBindings();
         };
+        _vm.Search.FocusRequested += () => Dispatcher.BeginInvoke(new Action(() => Keyboard.Focus(SearchBox)), DispatcherPriority.Input);
         _vm.Filter.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName != nameof(FilterViewModel.IsDatePopupOpen)) return;
@@ -216,9 +217,9 @@ public partial class MainWindow : Window
         };
         _vm.Slideshow.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(SlideshowViewModel.IsActive))
+            if (e.PropertyName == nameof(SlideshowController.IsActive))
                 OnSlideshowModeChanged();
-            else if (e.PropertyName == nameof(SlideshowViewModel.IsPlaying))
+            else if (e.PropertyName == nameof(SlideshowController.IsPlaying))
                 OnSlideshowPlayingChanged();
         };
 
