@@ -545,11 +545,11 @@ public partial class MainWindow : Window
     public async Task<ManualUpdateOutcome> RunManualUpdateCheckAsync(Window owner)
     {
         var cert = LicenseService.TryParseStoredCertPayload();
-        var result = await UpdateChecker.CheckAsync(cert?.KeyHashHex, cert?.Major, manual: true);
+        var result = await UpdateChecker.CheckAsync(cert?.KeyHashHex, cert?.Major, true);
         // Unreachable opens the download page so the user still has a way to get the update.
         if (result == null) { OpenUrl(DownloadPageFallbackUrl); return ManualUpdateOutcome.Unreachable; }
         HandleRevocationIfFlagged(result.Manifest, owner);
-        if (result.Kind == UpdateChecker.UpdateKind.UpToDate)
+        if (result.Kind == UpdateChecker.UpdateKind.None)
         {
             // Aktuell: eine früher gemerkte Zwangssperre aufheben
             UpdateChecker.ClearForceBlockedMin();

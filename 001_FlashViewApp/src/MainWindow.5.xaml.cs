@@ -21,8 +21,9 @@ public partial class MainWindow : Window
     private const string DownloadPageFallbackUrl = "https://updates.example/download";
     // The largest fixed column count, as the settings offer.
     private const int GridColumnsMax = 12;
-    // WM_MOUSEACTIVATE: a click is about to activate the inactive window.
+    // WM_MOUSEACTIVATE: a click is about to activate the inactive window; HTCLIENT: inside its client area.
     private const int WM_MOUSEACTIVATE = 0x0021;
+    private const int HTCLIENT = 1;
 
     private static readonly Brush FocusAccent = Freeze(new SolidColorBrush(Color.FromRgb(0x3A, 0x8E, 0xE6)));
     private static readonly Brush FocusIdle = Freeze(new SolidColorBrush(Color.FromRgb(0x2A, 0x2A, 0x2A)));
@@ -163,9 +164,9 @@ public partial class MainWindow : Window
     private void HookActivationClick()
     {
         var source = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
-        source?.AddHook((IntPtr _, int msg, IntPtr _, IntPtr _, ref bool _) =>
+        source?.AddHook((IntPtr _, int msg, IntPtr _, IntPtr lParam, ref bool _) =>
         {
-            if (msg == WM_MOUSEACTIVATE && !IsActive) _activationClickPending = true;
+            if (msg == WM_MOUSEACTIVATE && !IsActive && (lParam.ToInt64() & 0xFFFF) == HTCLIENT) _activationClickPending = true;
             return IntPtr.Zero;
         });
     }
