@@ -66,6 +66,8 @@ public sealed class AppSettings
     public List<string> ExportTargets { get; set; } = [];
     /// <summary>Most recent first.</summary>
     public List<string> CopyTargets { get; set; } = [];
+    /// <summary>Library roots opened, most recent first.</summary>
+    public List<string> RecentRoots { get; set; } = [];
     public bool CopyVerify { get; set; } = true;
 
     /// <summary>The card import's last choices; destinations most recent first.</summary>
@@ -130,6 +132,8 @@ public sealed class AppSettings
     public void TouchCopyTarget(string path) => Touch(CopyTargets, path);
 
     public void TouchImportTarget(string path) => Touch(ImportTargets, path);
+
+    public void TouchRecentRoot(string path) => Touch(RecentRoots, path);
 
     /// <summary>Never null: a root without saved prefs gets empty ones.</summary>
     public RootPrefs GetPrefsForRoot(string rootPath)
