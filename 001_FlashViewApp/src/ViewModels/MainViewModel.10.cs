@@ -223,6 +223,8 @@ public sealed partial class MainViewModel
         var ct = CtsExt.Replace(ref _scanCts).Token;
         CtsExt.Clear(ref _refreshCts);
         RootPath = path;
+        // The welcome tour starts on the first folder open (and the next one after a restart in Settings).
+        Onboarding.TriggerIfNeeded();
         Selection.ResetTo(Array.Empty<string>());
         _deletedDuringScan.Clear();
         var key = FolderCacheKey(path, _recursive);
