@@ -50,6 +50,14 @@ public partial class MainWindow : Window
         _vm.PersistSessionRequested += ScheduleSessionPersist;
         _vm.SettingsRequested += OpenSettings;
         _vm.AboutRequested += OpenAbout;
+        // The help keys (F1, ?) set IsHelpVisible; the sheet shows while it is set and clears it when closed.
+        _vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(MainViewModel.IsHelpVisible) || !_vm.IsHelpVisible) return;
+            var help = new HelpWindow { Owner = this };
+            help.Closed += (_, _) => { _vm.IsHelpVisible = false; FocusSelf(); };
+            help.Show();
+        };
         _vm.ExportRequested += OpenExportDialog;
         _vm.ImportRequested += OpenImportDialog;
         _vm.CopyToFolderRequested += OpenCopyToFolderDialog;

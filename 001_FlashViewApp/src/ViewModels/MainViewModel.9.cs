@@ -456,13 +456,8 @@ public sealed partial class MainViewModel
     public bool IsHelpVisible
     {
         get => _isHelpVisible;
-        set
-        {
-            if (Set(ref _isHelpVisible, value)) OnChanged(nameof(HelpVisibility));
-        }
+        set => Set(ref _isHelpVisible, value);
     }
-
-    public Visibility HelpVisibility => _isHelpVisible ? Visibility.Visible : Visibility.Collapsed;
 
     public bool IsExifPanelVisible
     {
