@@ -324,7 +324,7 @@ public partial class SettingsWindow : Window
         string newBase = CachePathBox.Text.Trim();
         // A path equal to the resolved default, ignoring case, is stored as null, so the setting
         // keeps following the default rather than pinning today's path.
-        _working.CacheBasePath = string.Equals(newBase, _working.ResolvedCacheBase, StringComparison.OrdinalIgnoreCase)
+        _working.CacheBasePath = string.Equals(newBase, AppSettings.DefaultCacheBase, StringComparison.OrdinalIgnoreCase)
             ? null : newBase;
 
         _working.SingleWindow = SingleWindowCheck.IsChecked == true;

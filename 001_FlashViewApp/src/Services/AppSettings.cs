@@ -24,10 +24,11 @@ public sealed class AppSettings
     /// <summary>Where the caches (thumbnails, ratings, EXIF) live; null = the local app data folder.</summary>
     public string? CacheBasePath { get; set; }
 
+    /// <summary>The caches' folder while no path is set: FlashView in the local app data folder.</summary>
+    public static string DefaultCacheBase => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FlashView");
+
     [JsonIgnore]
-    public string ResolvedCacheBase => string.IsNullOrWhiteSpace(CacheBasePath)
-        ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FlashView")
-        : CacheBasePath;
+    public string ResolvedCacheBase => string.IsNullOrWhiteSpace(CacheBasePath) ? DefaultCacheBase : CacheBasePath;
 
     /// <summary>0 = as many as fit.</summary>
     public int GridColumns { get; set; }
