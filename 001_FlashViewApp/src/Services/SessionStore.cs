@@ -8,7 +8,8 @@ public sealed class SessionSnapshot
 {
     public string? LibraryRoot { get; set; }
     public string? RootPath { get; set; }
-    public bool Recursive { get; set; }
+    // Subfolders are listed unless the user turned it off, as the view model starts.
+    public bool Recursive { get; set; } = true;
     public bool TreeVisibleInGrid { get; set; } = true;
     public bool TreeVisibleInLoupe { get; set; }
     public string? CurrentImagePath { get; set; }

@@ -234,6 +234,7 @@ public sealed partial class MainViewModel
             ShowEntries(cached, selectPath, RebuildStrategy.Replace);
             StatusLeft = string.Format(L.S.Status_ImagesCached_Fmt, _entries.Count);
             if (selectPath is null) RootPrefs.ApplyForRoot(path);
+            WarmCloudPreview();
             await PrefetchReviewsAsync(ct);
             RescanCurrentFolderFilesOnly();
             return;
@@ -248,6 +249,8 @@ public sealed partial class MainViewModel
         {
             entries = await ScanEntriesAsync(path, _recursive, ct, first =>
             {
+                // In the loupe the first paint waits for the image to show, so no other one flashes up.
+                if (!_isGridMode && selectPath is not null && !first.Exists(e => string.Equals(e.Path, selectPath, StringComparison.OrdinalIgnoreCase))) return;
                 firstPaintMs = clock.ElapsedMilliseconds;
                 ShowEntries(first, selectPath, RebuildStrategy.Replace);
             });
@@ -272,8 +275,20 @@ public sealed partial class MainViewModel
         var fullMs = clock.ElapsedMilliseconds;
         StatusLeft = string.Format(L.S.Status_ImagesTimed_Fmt, _entries.Count, firstPaintMs >= 0 ? firstPaintMs : fullMs, fullMs);
         if (selectPath is null) RootPrefs.ApplyForRoot(path);
+        WarmCloudPreview();
         await PrefetchReviewsAsync(ct);
         PersistSessionRequested?.Invoke();
+    }
+
+    /// <summary>
+    /// Cloud thumbnails "Preview": the first CloudPreviewCount images of the opened folder load their
+    /// thumbnails, which downloads the cloud-only ones.
+    /// </summary>
+    private void WarmCloudPreview()
+    {
+        var ct = CtsExt.Replace(ref _cloudPreviewCts).Token;
+        if (Settings.CloudMode == CloudThumbnailMode.Preview)
+            _thumbnails.WarmDiskCache(_filtered.Take(Settings.CloudPreviewCount).ToList(), ct);
     }
 
     /// <summary>
@@ -393,9 +408,11 @@ public sealed partial class MainViewModel
         if (announce) StatusLeft = string.Format(L.S.Status_ImagesUpdated_Fmt, _entries.Count);
     }
 
-    /// <summary>F5: lists the folder again and re-reads the ratings from the files.</summary>
+    /// <summary>F5: lists the folder again, refreshes the tree and re-reads the ratings from the files.</summary>
     private async Task RefreshAsync()
     {
+        // The tree picks up added and removed folders; loaded nodes keep their expansion.
+        foreach (var node in FolderRoots) node.RefreshChildren();
         _reviews.InvalidateSidecarIndexes();
         RescanCurrentFolderFilesOnly();
         try

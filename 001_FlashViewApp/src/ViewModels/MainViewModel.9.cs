@@ -59,7 +59,9 @@ public sealed partial class MainViewModel
         _preloader = new ImageDecodePipeline(ui, clock, sys, decoder);
         _preloader.FullResDelivered += RaiseFullResReady;
         _thumbnails = new ThumbnailCache(ui, clock, sys, new ThumbnailBackend(thumbCache, _exifStore, Settings), reviews);
-        _thumbnails.AllowCloud = Settings.CloudMode != CloudThumbnailMode.Off;
+        // Only "Load all" lets the grid fetch cloud-only thumbnails as it scrolls; "Preview" loads
+        // the first ones of a folder and the tiles clicked.
+        _thumbnails.AllowCloud = Settings.CloudMode == CloudThumbnailMode.On;
         if (reviews is XmpReviewStore xmp)
         {
             xmp.WriteFailed += (path, ex) => _dispatcher.BeginInvoke(new Action(() => NoteReviewWrite(path, ex)));
@@ -575,7 +577,7 @@ public sealed partial class MainViewModel
     {
         if (Settings.CloudMode == mode) return;
         Settings.CloudMode = mode;
-        _thumbnails.AllowCloud = mode != CloudThumbnailMode.Off;
+        _thumbnails.AllowCloud = mode == CloudThumbnailMode.On;
         RestartThumbPipelineAfterCacheInvalidation();
     }
 
@@ -610,11 +612,8 @@ public sealed partial class MainViewModel
 
     public ThumbItem Focus => _gridSelection;
 
-    public void SetFocus(ThumbItem item, int index)
-    {
-        Selection.SetAnchor(index);
-        GridSelection = item;
-    }
+    /// <summary>The selection model keeps its own anchor (a Shift range extends from where it began).</summary>
+    public void SetFocus(ThumbItem item, int index) => GridSelection = item;
 
     /// <summary>
     /// The grid's focused tile, bound to its SelectedItem; setting it makes that image current.
@@ -628,6 +627,9 @@ public sealed partial class MainViewModel
             _gridSelection = value;
             OnChanged();
             if (value is null) return;
+            // Cloud thumbnails "Preview": a cloud-only tile that gets the focus loads its thumbnail.
+            if (value.IsCloudOnly && Settings.CloudMode == CloudThumbnailMode.Preview)
+                _cloudClickDebounce.Schedule(ct => _thumbnails.LoadBitmapAsync(value.Entry.Path, ct));
             var index = IndexInFiltered(value.Entry.Path);
             if (index < 0 || index == _nav.CurrentIndex) return;
             _nav.MoveTo(index);
@@ -641,7 +643,12 @@ public sealed partial class MainViewModel
     /// <summary>The remembered image of the root becomes current when it is still listed.</summary>
     public void ApplyPrefs(Services.RootPrefs? prefs)
     {
-        if (prefs?.LastImagePath is { } path) GoToPath(path);
+        if (prefs?.LastImagePath is not { } path) return;
+        GoToPath(path);
+        // The grid was built around the previous image; its focus follows.
+        if (!_isGridMode) return;
+        SyncGridSelection();
+        GridScrollToSelectionRequested?.Invoke();
     }
 
     public Services.RootPrefs? CaptureCurrent() => new Services.RootPrefs { LastImagePath = _nav.Current?.Path };

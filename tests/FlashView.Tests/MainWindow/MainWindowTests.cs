@@ -15,7 +15,8 @@ public sealed class MainWindowTests : IDisposable
     public void Session_saved_is_loaded_back_and_a_missing_one_is_fresh()
     {
         var path = Path.Combine(_dir, "session.json");
-        Assert.True(SessionStore.Load(path).TreeVisibleInGrid);
+        var fresh = SessionStore.Load(path);
+        Assert.True(fresh.TreeVisibleInGrid && fresh.Recursive);
 
         SessionStore.Save(new SessionSnapshot
         {
