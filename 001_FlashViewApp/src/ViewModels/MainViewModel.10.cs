@@ -250,7 +250,8 @@ public sealed partial class MainViewModel
             entries = await ScanEntriesAsync(path, _recursive, ct, first =>
             {
                 // In the loupe the first paint waits for the image to show, so no other one flashes up.
-                if (!_isGridMode && selectPath is not null && !first.Exists(e => string.Equals(e.Path, selectPath, StringComparison.OrdinalIgnoreCase))) return;
+                if (!_isGridMode && selectPath is not null
+                    && !first.Exists(e => string.Equals(e.Path, selectPath, StringComparison.OrdinalIgnoreCase))) return;
                 firstPaintMs = clock.ElapsedMilliseconds;
                 ShowEntries(first, selectPath, RebuildStrategy.Replace);
             });
