@@ -221,14 +221,11 @@ public partial class MainWindow : Window
     private void CaptureSortAnchor()
         => _sortAnchorScreenY = (_gridPanel ??= FindVisualChild<VirtualizingFillWrapPanel>(ThumbGrid))?.SelectedItemScreenY();
 
-    // The tree's selection opens the folder, except while the code itself selects it or selects the
-    // folder just opened (its node is selected once the tree has laid it out).
+    // The tree's selection opens the folder, except while the code itself selects it.
     private void FolderTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
     {
-        if (_suppressTreeNav || e.NewValue is not FolderNode node
-            || string.Equals(node.Path, _vm.RootPath, StringComparison.OrdinalIgnoreCase)) return;
-        _vm.ResetEphemeralSession();
-        _ = _vm.LoadRootAsync(node.Path, null, "FolderTree");
+        if (_suppressTreeNav || e.NewValue is not FolderNode node) return;
+        _vm.OpenFolderFromTree(node.Path);
     }
 
     private void LicenseWarningText_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)

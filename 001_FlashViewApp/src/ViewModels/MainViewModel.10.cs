@@ -206,6 +206,23 @@ public sealed partial class MainViewModel
     // ---------------- Loading a folder ----------------
 
     /// <summary>
+    /// The folder tree's selection: the folder loads once the selection has rested, so arrowing
+    /// through the tree lists only the folder it stops on. Coming back to the open folder drops
+    /// a pending load.
+    /// </summary>
+    internal void OpenFolderFromTree(string path)
+    {
+        if (string.Equals(path, RootPath, StringComparison.OrdinalIgnoreCase))
+        {
+            _folderDebounce.Cancel();
+            return;
+        }
+        ResetEphemeralSession();
+        _folderDebounce.Schedule(ct => _dispatcher.InvokeAsync(
+            () => ct.IsCancellationRequested ? Task.CompletedTask : LoadRootAsync(path, null, "FolderTree")).Task.Unwrap());
+    }
+
+    /// <summary>
     /// Lists <paramref name="path"/>: scanner, entries, filter, sort, navigator, grid items. A
     /// listing seen before shows at once and is then refreshed in the background; a fresh scan
     /// shows its first ProgressiveFirstPaintCount images before it finishes.
