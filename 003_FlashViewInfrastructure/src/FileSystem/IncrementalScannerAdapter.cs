@@ -1,5 +1,6 @@
 using FlashView.Core.Abstractions;
 using FlashView.Core.Domain;
+using FlashView.Core.Editing;
 
 namespace FlashView.Infrastructure.FileSystem;
 
@@ -27,6 +28,7 @@ public sealed class IncrementalScannerAdapter : IIncrementalScanner
         private readonly IFolderScanner _inner;
         private readonly string _root;
         private readonly bool _recursive;
+        private Dictionary<string, RenderRef> _renders = new(StringComparer.OrdinalIgnoreCase);
 
         public Session(IFolderScanner inner, string root, bool recursive)
         {
@@ -40,14 +42,40 @@ public sealed class IncrementalScannerAdapter : IIncrementalScanner
             // bewusst No-op — siehe Klassen-Doku.
         }
 
+        /// <summary>
+        /// Sources of the last enumeration whose <c>{base}_edit.jpg</c> render and <c>.fvedit</c>
+        /// recipe both exist; read it once the enumeration has ended.
+        /// </summary>
+        public IReadOnlyDictionary<string, RenderRef> RendersBySource => _renders;
+
         public async IAsyncEnumerable<ScanItem> ReadAllAsync([System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
         {
             // Zuerst der Wurzelordner, danach jede Datei in Scan-Reihenfolge.
             yield return new ScanItem(ScanItemKind.FoldersDiscovered, null, _root);
             // Each file is forwarded as soon as the inner scanner yields it; cancellation reaches
-            // the inner scan through the same token.
+            // the inner scan through the same token. Renders at the default name wait for the end
+            // of the scan: one bound to a listed source with a recipe stands in for it
+            // (RendersBySource) and is not listed itself.
+            var renders = new Dictionary<string, ImageEntry>(StringComparer.OrdinalIgnoreCase);
+            var sources = new List<ImageEntry>();
             await foreach (var e in _inner.ScanAsync(_root, _recursive, ct).ConfigureAwait(false))
+            {
+                if (e.FileName.Equals(EditCopyNaming.DefaultTargetName(e.FileName), StringComparison.OrdinalIgnoreCase))
+                {
+                    renders[e.Path] = e;
+                    continue;
+                }
+                sources.Add(e);
                 yield return new ScanItem(ScanItemKind.File, e);
+            }
+            var bound = new Dictionary<string, RenderRef>(StringComparer.OrdinalIgnoreCase);
+            foreach (var s in sources)
+                if (renders.TryGetValue(Path.Combine(s.FolderPath, EditCopyNaming.DefaultTargetName(s.FileName)), out var r)
+                    && File.Exists(EditCopyNaming.RecipePath(s.Path)))
+                    bound[s.Path] = new RenderRef(r.Path, r.ModifiedUtc, r.FileSizeBytes);
+            _renders = bound;
+            foreach (var b in bound.Values) renders.Remove(b.Path);
+            foreach (var r in renders.Values) yield return new ScanItem(ScanItemKind.File, r);
         }
     }
 }

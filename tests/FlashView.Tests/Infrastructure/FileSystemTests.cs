@@ -24,6 +24,21 @@ public class FileSystemTests
     }
 
     [Fact]
+    public async Task A_render_with_its_recipe_stands_in_for_its_source_and_is_not_listed_itself()
+    {
+        string root = Directory.CreateTempSubdirectory("fv").FullName;
+        foreach (var name in new[] { "IMG_1.CR3", "IMG_1.CR3.fvedit", "IMG_1_edit.jpg", "IMG_1_edit2.jpg", "IMG_2_edit.jpg" })
+            File.WriteAllBytes(Path.Combine(root, name), [1]);
+        var session = new IncrementalScannerAdapter(new FolderScanner()).Scan(root, recursive: false);
+
+        var entries = (await session.ReadAllAsync().ToListAsync()).Where(i => i.Entry != null).Select(i => i.Entry!).ToList();
+        // A saved copy and a render without recipe stay entries of their own.
+        Assert.Equal(["IMG_1.CR3", "IMG_1_edit2.jpg", "IMG_2_edit.jpg"], entries.Select(e => e.FileName).Order(StringComparer.Ordinal));
+        FlashView.Core.Editing.LivingEdit.BindRenders(entries, session.RendersBySource);
+        Assert.Equal(Path.Combine(root, "IMG_1_edit.jpg"), entries.Single(e => e.Extension == ".CR3").DisplayPath);
+    }
+
+    [Fact]
     public void A_swap_cut_short_by_a_crash_after_its_marker_is_finished_at_the_next_start()
     {
         string path = Path.Combine(Directory.CreateTempSubdirectory("fv").FullName, "a.jpg");
