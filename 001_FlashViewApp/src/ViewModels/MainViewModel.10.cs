@@ -179,6 +179,8 @@ public sealed partial class MainViewModel
     /// </summary>
     public async Task OpenImageFileAsync(string imagePath, bool fromShell)
     {
+        // A living edit's render is not listed: its source opens, showing the render.
+        imagePath = ResolveRenderToSource(imagePath);
         var folder = Path.GetDirectoryName(imagePath);
         if (string.IsNullOrEmpty(folder)) return;
         var probe = ProbeEntry(imagePath, folder);
@@ -313,6 +315,7 @@ public sealed partial class MainViewModel
     private void ShowEntries(IEnumerable<ImageEntry> entries, string? focusPath, RebuildStrategy strategy)
     {
         var before = _nav.Current?.Path;
+        var shown = _nav.Current?.DisplayPath;
         _entries.Clear();
         _entries.AddRange(entries.Where(e => !_deletedDuringScan.Contains(e.Path)));
         _exifEntriesGen++;
@@ -323,7 +326,7 @@ public sealed partial class MainViewModel
         if (_isGridMode) _ = LoadThumbnailsAsync(strategy);
         else _gridDirty = true;
         if (IsCompareMode) ResyncCompareAfterRebuild();
-        else if (_nav.Current is null || !string.Equals(_nav.Current.Path, before, StringComparison.OrdinalIgnoreCase)) ApplyCurrent();
+        else if (_nav.Current is null || !string.Equals(_nav.Current.DisplayPath, shown, StringComparison.OrdinalIgnoreCase)) ApplyCurrent();
         else StatusLeft = BuildStatusLeft(_nav.Current);
     }
 
@@ -481,12 +484,15 @@ public sealed partial class MainViewModel
     private void ApplyFilter()
     {
         var focus = _nav.Current?.Path;
+        var shown = _nav.Current?.DisplayPath;
+        // 'Originals only' shows the sources in place of their renders, and back.
+        SyncLivingEditView();
         RebuildNav(focus);
         NotifyListingChanged();
         if (_isGridMode) _ = LoadThumbnailsAsync(RebuildStrategy.Merge);
         else _gridDirty = true;
         if (IsCompareMode) ResyncCompareAfterRebuild();
-        else if (!string.Equals(_nav.Current?.Path, focus, StringComparison.OrdinalIgnoreCase)) ApplyCurrent();
+        else if (!string.Equals(_nav.Current?.DisplayPath, shown, StringComparison.OrdinalIgnoreCase)) ApplyCurrent();
         else if (_nav.Current is { } cur) StatusLeft = BuildStatusLeft(cur);
     }
 
@@ -701,6 +707,7 @@ public sealed partial class MainViewModel
     /// </summary>
     public async Task NavigateToFileFromSearch(string file)
     {
+        file = ResolveRenderToSource(file);
         if (_entries.All(e => !string.Equals(e.Path, file, StringComparison.OrdinalIgnoreCase)))
         {
             var folder = Path.GetDirectoryName(file);
