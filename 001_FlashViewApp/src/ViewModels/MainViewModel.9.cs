@@ -71,6 +71,8 @@ public sealed partial class MainViewModel
         Filter = new FilterViewModel(reviews, ApplyFilter) { ExifLookup = GetExifValues, ExifUiEnabled = CanShowExifPanel };
         Search = new SearchViewModel(this);
         InitCommands();
+        // The style combo and the apply-style menus list the saved presets from the start.
+        EnsurePresetsLoaded();
     }
 
     private static string ResolveMyPictures()

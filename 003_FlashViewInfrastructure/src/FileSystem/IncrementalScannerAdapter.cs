@@ -53,16 +53,18 @@ public sealed class IncrementalScannerAdapter : IIncrementalScanner
             // Zuerst der Wurzelordner, danach jede Datei in Scan-Reihenfolge.
             yield return new ScanItem(ScanItemKind.FoldersDiscovered, null, _root);
             // Each file is forwarded as soon as the inner scanner yields it; cancellation reaches
-            // the inner scan through the same token. Renders at the default name wait for the end
-            // of the scan: one bound to a listed source with a recipe stands in for it
-            // (RendersBySource) and is not listed itself.
-            var renders = new Dictionary<string, ImageEntry>(StringComparer.OrdinalIgnoreCase);
+            // the inner scan through the same token. Renders at the default name and PSD bakes wait
+            // for the end of the scan: a render bound to a listed source with a recipe stands in
+            // for it (RendersBySource), and a bake beside a listed PSD is that PSD's picture;
+            // neither is listed itself.
+            var held = new Dictionary<string, ImageEntry>(StringComparer.OrdinalIgnoreCase);
             var sources = new List<ImageEntry>();
             await foreach (var e in _inner.ScanAsync(_root, _recursive, ct).ConfigureAwait(false))
             {
-                if (e.FileName.Equals(EditCopyNaming.DefaultTargetName(e.FileName), StringComparison.OrdinalIgnoreCase))
+                if (e.FileName.Equals(EditCopyNaming.DefaultTargetName(e.FileName), StringComparison.OrdinalIgnoreCase)
+                    || ExternalEditNaming.IsBakeCandidate(e.FileName))
                 {
-                    renders[e.Path] = e;
+                    held[e.Path] = e;
                     continue;
                 }
                 sources.Add(e);
@@ -70,12 +72,14 @@ public sealed class IncrementalScannerAdapter : IIncrementalScanner
             }
             var bound = new Dictionary<string, RenderRef>(StringComparer.OrdinalIgnoreCase);
             foreach (var s in sources)
-                if (renders.TryGetValue(Path.Combine(s.FolderPath, EditCopyNaming.DefaultTargetName(s.FileName)), out var r)
+                if (held.TryGetValue(Path.Combine(s.FolderPath, EditCopyNaming.DefaultTargetName(s.FileName)), out var r)
                     && File.Exists(EditCopyNaming.RecipePath(s.Path)))
                     bound[s.Path] = new RenderRef(r.Path, r.ModifiedUtc, r.FileSizeBytes);
             _renders = bound;
-            foreach (var b in bound.Values) renders.Remove(b.Path);
-            foreach (var r in renders.Values) yield return new ScanItem(ScanItemKind.File, r);
+            foreach (var b in bound.Values) held.Remove(b.Path);
+            var psds = sources.Where(e => ExternalEditNaming.IsPsd(e.FileName)).Select(e => e.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            foreach (var r in held.Values)
+                if (!ExternalEditNaming.IsClaimedBake(r.Path, psds)) yield return new ScanItem(ScanItemKind.File, r);
         }
     }
 }

@@ -24,16 +24,16 @@ public class FileSystemTests
     }
 
     [Fact]
-    public async Task A_render_with_its_recipe_stands_in_for_its_source_and_is_not_listed_itself()
+    public async Task A_render_with_its_recipe_and_a_bake_beside_its_PSD_are_not_listed_themselves()
     {
         string root = Directory.CreateTempSubdirectory("fv").FullName;
-        foreach (var name in new[] { "IMG_1.CR3", "IMG_1.CR3.fvedit", "IMG_1_edit.jpg", "IMG_1_edit2.jpg", "IMG_2_edit.jpg" })
+        foreach (var name in new[] { "IMG_1.CR3", "IMG_1.CR3.fvedit", "IMG_1_edit.jpg", "IMG_1_edit2.jpg", "IMG_2_edit.jpg", "a_ext.psd", "a_ext.psd.jpg", "b.psd.jpg" })
             File.WriteAllBytes(Path.Combine(root, name), [1]);
         var session = new IncrementalScannerAdapter(new FolderScanner()).Scan(root, recursive: false);
 
         var entries = (await session.ReadAllAsync().ToListAsync()).Where(i => i.Entry != null).Select(i => i.Entry!).ToList();
-        // A saved copy and a render without recipe stay entries of their own.
-        Assert.Equal(["IMG_1.CR3", "IMG_1_edit2.jpg", "IMG_2_edit.jpg"], entries.Select(e => e.FileName).Order(StringComparer.Ordinal));
+        // A saved copy, a render without recipe and a bake without PSD stay entries of their own.
+        Assert.Equal(["IMG_1.CR3", "IMG_1_edit2.jpg", "IMG_2_edit.jpg", "a_ext.psd", "b.psd.jpg"], entries.Select(e => e.FileName).Order(StringComparer.Ordinal));
         FlashView.Core.Editing.LivingEdit.BindRenders(entries, session.RendersBySource);
         Assert.Equal(Path.Combine(root, "IMG_1_edit.jpg"), entries.Single(e => e.Extension == ".CR3").DisplayPath);
     }
