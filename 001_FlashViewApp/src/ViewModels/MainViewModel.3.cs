@@ -436,6 +436,8 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
             _editTouchedPaths.Clear();
             _gridDirty = true;
         }
+        // Files written while editing (a saved copy, a rotation) are listed once edit mode ends.
+        if (_editNeedsFileRescan) RescanCurrentFolderFilesOnly(false);
         ReturnToGridIfEntered();
     }
 
