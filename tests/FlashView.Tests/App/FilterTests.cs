@@ -69,4 +69,22 @@ public sealed class FilterTests : IDisposable
         Assert.Equal("13", Kept());
         Assert.True(changes > 0);
     }
+
+    [Fact]
+    public void The_edit_filter_keeps_the_edited_images_then_the_originals_with_their_renders_unbound()
+    {
+        ImageEntry Entry(string name, string? render = null)
+            => new() { Path = Path.Combine(_dir, name), FolderPath = _dir, FileName = name, Extension = Path.GetExtension(name), RenderPath = render };
+        var entries = new List<ImageEntry> { Entry("a.cr3", Path.Combine(_dir, "a_edit.jpg")), Entry("b.jpg"), Entry("c_ext.psd") };
+        var filter = new FilterViewModel(new XmpReviewStore(new RatingsCache(_dir, new SystemClock()), new SystemClock()), () => { });
+        string Kept() => string.Concat(entries.Where(filter.Matches).Select(e => e.FileName[0]));
+
+        filter.ToggleNameFilterCommand.Execute(null);
+        Assert.Equal("ac", Kept());
+        filter.ToggleNameFilterCommand.Execute(null);
+        Assert.True(filter.ShowOriginalsOnly);
+        FlashView.Core.Editing.LivingEdit.UnbindRenders(entries);
+        Assert.Equal("ab", Kept());
+        Assert.Equal(entries[0].Path, entries[0].DisplayPath);
+    }
 }
