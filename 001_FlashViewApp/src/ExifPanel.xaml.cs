@@ -25,6 +25,7 @@ public partial class ExifPanel : UserControl
         var data = DataContext as ExifData;
         bool empty = data == null || !data.HasAny;
         EmptyHint.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;
+        Rows.Visibility = empty ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private void DragHandle_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -221,10 +221,13 @@ public partial class MainWindow : Window
     private void CaptureSortAnchor()
         => _sortAnchorScreenY = (_gridPanel ??= FindVisualChild<VirtualizingFillWrapPanel>(ThumbGrid))?.SelectedItemScreenY();
 
-    // The tree's selection opens the folder, except while the code itself selects it.
+    // The tree's selection opens the folder, except while the code itself selects it. A node selected
+    // after its container appears (the view model expanding the tree to a folder it is loading) names
+    // the folder already open, and is not loaded twice.
     private void FolderTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
     {
-        if (_suppressTreeNav || e.NewValue is not FolderNode node) return;
+        if (_suppressTreeNav || e.NewValue is not FolderNode node
+            || string.Equals(node.Path, _vm.RootPath, StringComparison.OrdinalIgnoreCase)) return;
         _ = _vm.LoadRootAsync(node.Path, null, "FolderTree");
     }
 

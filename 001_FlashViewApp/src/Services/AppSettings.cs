@@ -36,7 +36,8 @@ public sealed class AppSettings
     public int CloudPreviewCount { get; set; } = 4;
     public bool AutoDownloadAllCloud { get; set; }
     public SortMode DefaultSortMode { get; set; }
-    public bool DefaultGroupByShoot { get; set; }
+    /// <summary>On: the depth box groups the grid by year and shoot folders (depth 0 is flat).</summary>
+    public bool DefaultGroupByShoot { get; set; } = true;
     public int DefaultShootDepth { get; set; } = 1;
     public int SlideshowIntervalSeconds { get; set; } = 4;
 

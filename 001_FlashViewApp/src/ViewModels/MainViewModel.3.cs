@@ -77,6 +77,8 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
                 ApplyCurrent();
             else if (_nav.Current?.Path is { } keptPath)
                 CurrentReview = _reviews.GetCached(keptPath) ?? new ReviewMetadata();
+            // The grid's focused tile follows the restored focus.
+            if (_isGridMode) SyncGridSelection();
 
             // Im Vergleichsmodus auch die Bewertung des Referenzbildes nachziehen.
             if (IsCompareMode && _referenceImagePath is { } refPath)
