@@ -522,6 +522,9 @@ public partial class MainWindow : Window
     {
         var win = new AboutWindow() { Owner = this };
         win.ShowDialog();
+        // About may have entered or released a licence.
+        RefreshEntitlement();
+        UpdateLicenseBanner();
         FocusSelf();
     }
 
