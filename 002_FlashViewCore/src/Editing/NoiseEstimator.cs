@@ -1,4 +1,5 @@
 using System;
+using FlashView.Core.Imaging;
 
 namespace FlashView.Core.Editing;
 
@@ -34,15 +35,8 @@ public static class NoiseEstimator
         var y = new float[size];
         var cb = new float[size];
         var cr = new float[size];
-        for (int i = 0, src = 0; i < size; i++, src += 4)
-        {
-            // Same planes as GuidedChromaNr.Apply.
-            float b = bgra[src] / 255f, g = bgra[src + 1] / 255f, r = bgra[src + 2] / 255f;
-            float yy = 0.299f * r + 0.587f * g + 0.114f * b;
-            y[i] = yy;
-            cb[i] = (b - yy) * 0.564f + 0.5f;
-            cr[i] = (r - yy) * 0.713f + 0.5f;
-        }
+        // Same planes as GuidedChromaNr.Apply.
+        PixelMath.BgraToYCbCr601(bgra, width, height, y, cb, cr);
         int hw = Math.Max(1, width / 2), hh = Math.Max(1, height / 2);
         return new NoiseProfile(Sigma(y, width, height, hw, hh),
             (Sigma(cb, width, height, hw, hh) + Sigma(cr, width, height, hw, hh)) / 2);
