@@ -130,12 +130,7 @@ internal static class ActivationClient
 
     private static HttpClient CreateClient()
     {
-        HttpMessageHandler handler = HandlerFactoryForTests?.Invoke() ?? new HttpClientHandler
-        {
-            // System-Proxy mit den Windows-Anmeldedaten.
-            UseProxy = true,
-            DefaultProxyCredentials = CredentialCache.DefaultNetworkCredentials,
-        };
+        HttpMessageHandler handler = HandlerFactoryForTests?.Invoke() ?? ProxyHttp.CreateHandler();
 
         // The client owns the handler, so disposing the client also disposes the handler.
         return new HttpClient(handler, disposeHandler: true)
