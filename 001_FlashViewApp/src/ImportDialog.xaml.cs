@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using FlashView.App.Services;
@@ -24,17 +23,10 @@ public partial class ImportDialog : Window
     private int _scanVersion;
     private (DateTime? Start, int Count, IReadOnlyList<DateTime> MediaHours)? _scan;
 
-    [DllImport("dwmapi.dll", CallingConvention = CallingConvention.StdCall)]
-    private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int value, int size);
-
     public ImportDialog(AppSettings settings)
     {
         InitializeComponent();
-        SourceInitialized += (_, _) =>
-        {
-            var h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            int on = 1; DwmSetWindowAttribute(h, 20, ref on, 4);
-        };
+        DarkTitleBar.Attach(this);
         _settings = settings;
 
         var drives = RemovableDrives.List();
