@@ -19,8 +19,6 @@ public sealed record HandoverResult(bool Ok, string? Error, string HandoverPath)
 /// </summary>
 public static class ExternalEditService
 {
-    private const int JpegQuality = 95;
-
     public static HandoverResult Handover(ImageEntry entry, ExternalEditor editor, ExifValues? exif)
     {
         var format = editor.SupportsPsd ? HandoverFormat.Psd : HandoverFormat.Jpeg;
