@@ -35,12 +35,7 @@ public partial class ImportDialog : Window
         // Cards with DCIM come first, so the first drive is the likeliest source.
         if (drives.Count > 0) SourceBox.Text = drives[0].Root;
 
-        if (settings.ImportTargets.Count > 0)
-        {
-            MruBtn.ContextMenu = Menu(settings.ImportTargets.Select(t => (t, t)), t => TargetBox.Text = t);
-            MruBtn.Visibility = Visibility.Visible;
-            TargetBox.Text = settings.ImportTargets[0];
-        }
+        TargetMru.Attach(MruBtn, TargetBox, settings.ImportTargets);
         TokenBtn.ContextMenu = Menu(Tokens.Select(t => (t, t)), InsertToken);
 
         NestYearCheck.IsChecked = settings.ImportNestYear;
@@ -72,16 +67,9 @@ public partial class ImportDialog : Window
         return menu;
     }
 
-    private static void OpenMenu(Button button)
-    {
-        if (button.ContextMenu is not { } menu) return;
-        menu.PlacementTarget = button;
-        menu.IsOpen = true;
-    }
-
-    private void Drives_Click(object sender, RoutedEventArgs e) => OpenMenu(DrivesBtn);
-    private void Mru_Click(object sender, RoutedEventArgs e) => OpenMenu(MruBtn);
-    private void Token_Click(object sender, RoutedEventArgs e) => OpenMenu(TokenBtn);
+    private void Drives_Click(object sender, RoutedEventArgs e) => TargetMru.Open(DrivesBtn);
+    private void Mru_Click(object sender, RoutedEventArgs e) => TargetMru.Open(MruBtn);
+    private void Token_Click(object sender, RoutedEventArgs e) => TargetMru.Open(TokenBtn);
 
     private void InsertToken(string token)
     {
