@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using FlashView.App.Services;
@@ -24,17 +23,10 @@ public partial class ImportDialog : Window
     private int _scanVersion;
     private (DateTime? Start, int Count, IReadOnlyList<DateTime> MediaHours)? _scan;
 
-    [DllImport("dwmapi.dll", CallingConvention = CallingConvention.StdCall)]
-    private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int value, int size);
-
     public ImportDialog(AppSettings settings)
     {
         InitializeComponent();
-        SourceInitialized += (_, _) =>
-        {
-            var h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            int on = 1; DwmSetWindowAttribute(h, 20, ref on, 4);
-        };
+        DarkTitleBar.Attach(this);
         _settings = settings;
 
         var drives = RemovableDrives.List();
@@ -43,12 +35,7 @@ public partial class ImportDialog : Window
         // Cards with DCIM come first, so the first drive is the likeliest source.
         if (drives.Count > 0) SourceBox.Text = drives[0].Root;
 
-        if (settings.ImportTargets.Count > 0)
-        {
-            MruBtn.ContextMenu = Menu(settings.ImportTargets.Select(t => (t, t)), t => TargetBox.Text = t);
-            MruBtn.Visibility = Visibility.Visible;
-            TargetBox.Text = settings.ImportTargets[0];
-        }
+        TargetMru.Attach(MruBtn, TargetBox, settings.ImportTargets);
         TokenBtn.ContextMenu = Menu(Tokens.Select(t => (t, t)), InsertToken);
 
         NestYearCheck.IsChecked = settings.ImportNestYear;
@@ -80,16 +67,9 @@ public partial class ImportDialog : Window
         return menu;
     }
 
-    private static void OpenMenu(Button button)
-    {
-        if (button.ContextMenu is not { } menu) return;
-        menu.PlacementTarget = button;
-        menu.IsOpen = true;
-    }
-
-    private void Drives_Click(object sender, RoutedEventArgs e) => OpenMenu(DrivesBtn);
-    private void Mru_Click(object sender, RoutedEventArgs e) => OpenMenu(MruBtn);
-    private void Token_Click(object sender, RoutedEventArgs e) => OpenMenu(TokenBtn);
+    private void Drives_Click(object sender, RoutedEventArgs e) => TargetMru.Open(DrivesBtn);
+    private void Mru_Click(object sender, RoutedEventArgs e) => TargetMru.Open(MruBtn);
+    private void Token_Click(object sender, RoutedEventArgs e) => TargetMru.Open(TokenBtn);
 
     private void InsertToken(string token)
     {
