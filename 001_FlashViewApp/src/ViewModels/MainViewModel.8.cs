@@ -189,7 +189,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         if (!Settings.ExifEnabled)
         {
             if (SortNeedsExifDate(_sortMode))
-                SortMode = _sortMode == SortMode.DateTakenAsc ? SortMode.DateAsc : SortMode.DateDesc;
+                SortMode = CoerceSortMode(_sortMode);
             bool hadExifFilter = Filter.HasExifFilter;
             Filter.ClearExifFacets();
             if (hadExifFilter)
