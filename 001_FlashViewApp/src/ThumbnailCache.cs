@@ -1330,13 +1330,6 @@ internal sealed class ThumbnailCache
         ReloadPaths(list);
     }
 
-    /// <summary>Reruns the warm-up from the centre, which touches every stale catalogue entry.</summary>
-    public void RefreshExif(string? centerPath)
-    {
-        CancellationTokenSource cts = CtsExt.Replace(ref _warmUpCts);
-        _warmUpTask = StartWarmUp(cts.Token, centerPath);
-    }
-
     private static bool WasWrittenSince(string path, DateTime sinceUtc)
     {
         try

@@ -200,7 +200,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         {
             SyncExifCacheAtCommit();
             if (_entries.Count > 0)
-                _thumbnails.RefreshExif(null);
+                _thumbnails.RestartWorkers();
         }
 
         GridColumns = updated.GridColumns;
