@@ -187,28 +187,9 @@ public sealed partial class MainViewModel
         if (_compare is not { } cursor) return;
         _candidateOnLeft = !_candidateOnLeft;
         OnChanged(nameof(CompareCandidateOnLeft));
-        SwapRoles(cursor);
-        CompareLayoutChanged?.Invoke();
-    }
-
-    /// <summary>Candidate and reference trade places.</summary>
-    private void SwapCompare()
-    {
-        if (_compare is { } cursor) SwapRoles(cursor);
-    }
-
-    private void SwapRoles(CompareCursor cursor)
-    {
         _compare = new CompareCursor(cursor.Candidate, cursor.Reference);
         ApplyCompareCursor();
-    }
-
-    /// <summary>The candidate becomes the reference, and the next image the candidate.</summary>
-    private void PromoteCandidate()
-    {
-        if (_compare is not { } cursor) return;
-        _compare = CursorAt(cursor.Candidate);
-        ApplyCompareCursor();
+        CompareLayoutChanged?.Invoke();
     }
 
     // ---------------- Export, import, copy ----------------

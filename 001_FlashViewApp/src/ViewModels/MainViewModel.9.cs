@@ -664,7 +664,6 @@ public sealed partial class MainViewModel
     public ICommand ShowGridCommand { get; private set; }
     public ICommand ShowLoupeCommand { get; private set; }
     public ICommand ActivateThumbCommand { get; private set; }
-    public ICommand ExitSlideshowCommand { get; private set; }
     public ICommand SetRatingCommand { get; private set; }
     public ICommand SetColorLabelCommand { get; private set; }
     public ICommand TogglePickCommand { get; private set; }
@@ -681,7 +680,6 @@ public sealed partial class MainViewModel
     public ICommand ImportCommand { get; private set; }
     public ICommand CancelImportCommand { get; private set; }
     public ICommand CopyToFolderCommand { get; private set; }
-    public ICommand ClearCacheCommand { get; private set; }
     public ICommand RefreshCommand { get; private set; }
     public ICommand OpenRootCommand { get; private set; }
     public ICommand OpenMyPicturesCommand { get; private set; }
@@ -689,13 +687,10 @@ public sealed partial class MainViewModel
     public ICommand BreadcrumbCommand { get; private set; }
     public ICommand FocusFolderTreeCommand { get; private set; }
     public ICommand ToggleFolderTreeCommand { get; private set; }
-    public ICommand ToggleRecursiveCommand { get; private set; }
     public ICommand ToggleHelpCommand { get; private set; }
-    public ICommand CloseHelpCommand { get; private set; }
     public ICommand ToggleFullscreenCommand { get; private set; }
     public ICommand ToggleSecondaryDisplayCommand { get; private set; }
     public ICommand ToggleExifPanelCommand { get; private set; }
-    public ICommand CloseExifPanelCommand { get; private set; }
     public ICommand ToggleHistogramCommand { get; private set; }
     public ICommand ToggleRatingBarCommand { get; private set; }
     public ICommand ToggleAutoAdvanceCommand { get; private set; }
@@ -704,10 +699,7 @@ public sealed partial class MainViewModel
     public ICommand OpenAboutCommand { get; private set; }
     public ICommand SearchCommand { get; private set; }
     public ICommand ToggleCompareCommand { get; private set; }
-    public ICommand ExitCompareCommand { get; private set; }
     public ICommand SwitchActiveSideCommand { get; private set; }
-    public ICommand SwapCompareCommand { get; private set; }
-    public ICommand PromoteCandidateCommand { get; private set; }
     public ICommand ToggleZoomSyncCommand { get; private set; }
     public ICommand ToggleStickyZoomCommand { get; private set; }
 
@@ -720,7 +712,6 @@ public sealed partial class MainViewModel
         ShowGridCommand = new RelayCommand(ShowGrid);
         ShowLoupeCommand = new RelayCommand(ShowLoupeFromGrid, HasCurrentImage);
         ActivateThumbCommand = new RelayCommand<ThumbItem>(ActivateThumb);
-        ExitSlideshowCommand = new RelayCommand(ExitSlideshowToGrid, () => Slideshow.IsActive);
         SetRatingCommand = new RelayCommand<int>(SetRating, _ => HasSelectionOrCurrent());
         SetColorLabelCommand = new RelayCommand<string>(c => SetColorLabel(c ?? ""), _ => HasSelectionOrCurrent());
         TogglePickCommand = new RelayCommand(TogglePick, HasSelectionOrCurrent);
@@ -737,7 +728,6 @@ public sealed partial class MainViewModel
         ImportCommand = new RelayCommand(() => ImportRequested?.Invoke(), CanImport);
         CancelImportCommand = new RelayCommand(CancelImport, () => IsImporting);
         CopyToFolderCommand = new RelayCommand(() => CopyToFolderRequested?.Invoke(SelectionOrCurrentPaths()), CanCopy);
-        ClearCacheCommand = new RelayCommand(ClearCache);
         RefreshCommand = new RelayCommand(() => _ = RefreshAsync(), () => !string.IsNullOrEmpty(RootPath));
         OpenRootCommand = new RelayCommand(() => _ = OpenRootDialogAsync(), CanBrowseFolders);
         OpenMyPicturesCommand = new RelayCommand(() => _ = OpenLibraryAsync(MyPicturesPath, "MyPictures"), HasMyPicturesPath);
@@ -745,13 +735,10 @@ public sealed partial class MainViewModel
         BreadcrumbCommand = new RelayCommand<BreadcrumbSegment>(OnBreadcrumbSelected, _ => CanBrowseFolders());
         FocusFolderTreeCommand = new RelayCommand(FocusFolderTree, CanBrowseFolders);
         ToggleFolderTreeCommand = new RelayCommand(ToggleFolderTree, CanBrowseFolders);
-        ToggleRecursiveCommand = new RelayCommand(ToggleRecursive);
         ToggleHelpCommand = new RelayCommand(ToggleHelp);
-        CloseHelpCommand = new RelayCommand(CloseHelp, () => IsHelpVisible);
         ToggleFullscreenCommand = new RelayCommand(RequestFullscreen);
         ToggleSecondaryDisplayCommand = new RelayCommand(ToggleSecondaryDisplay);
         ToggleExifPanelCommand = new RelayCommand(ToggleExifPanel);
-        CloseExifPanelCommand = new RelayCommand(CloseExifPanel);
         ToggleHistogramCommand = new RelayCommand(ToggleHistogram);
         ToggleRatingBarCommand = new RelayCommand(ToggleRatingBar, IsNotInEditMode);
         ToggleAutoAdvanceCommand = new RelayCommand(ToggleAutoAdvance);
@@ -760,10 +747,7 @@ public sealed partial class MainViewModel
         OpenAboutCommand = new RelayCommand(RequestAbout);
         SearchCommand = new RelayCommand(OpenSearch, CanSearchAndOpen);
         ToggleCompareCommand = new RelayCommand(ToggleCompare, () => HasMultipleImages() && IsNotInEditMode());
-        ExitCompareCommand = new RelayCommand(ExitCompare, CanExitCompareMode);
         SwitchActiveSideCommand = new RelayCommand(SwitchActiveSide, IsInCompareMode);
-        SwapCompareCommand = new RelayCommand(SwapCompare, IsInCompareMode);
-        PromoteCandidateCommand = new RelayCommand(PromoteCandidate, IsInCompareMode);
         ToggleZoomSyncCommand = new RelayCommand(ToggleCompareZoomSync, CanToggleCompareZoomSync);
         ToggleStickyZoomCommand = new RelayCommand(ToggleStickyZoom, CanToggleStickyZoom);
     }
