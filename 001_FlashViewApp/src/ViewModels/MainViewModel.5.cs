@@ -136,7 +136,6 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
 
         // Thumbnails are dropped and reloaded. Then the preloader turns its cached bitmaps in
         // memory instead of decoding them again, and only after that the thumb pipeline restarts.
-        _thumbnails.EvictPaths(touched);
         _thumbnails.ReloadPaths(touched);
         foreach (var path in touched)
             _preloader.RotateCached(path, clockwise);
