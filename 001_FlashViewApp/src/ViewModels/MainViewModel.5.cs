@@ -65,11 +65,10 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         // error text.
         if (!wrote) return false;
 
-        // A JPEG only needs its orientation entry cleared, while a RAW needs its whole embedded
-        // preview dropped.
-        if (jpeg) _thumbCache?.Remove(path);
+        // The disk thumbnail, of a JPEG or of a RAW's embedded preview, shows the old orientation
+        // and is dropped.
         // RAW-Vorschaubilder sind eingebettete JPEGs (TIFF-IFD0-Orientation).
-        else _thumbCache?.Remove(path);
+        _thumbCache?.Remove(path);
         // This runs only after the source was turned. A failure here is logged but does not make
         // the rotation fail.
         RotateRenderAlongside(renderPath, clockwise);
