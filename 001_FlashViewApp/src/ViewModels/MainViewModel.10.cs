@@ -10,7 +10,6 @@ using FlashView.App.Localization;
 using FlashView.App.Services;
 using FlashView.Core.Abstractions;
 using FlashView.Core.Domain;
-using FlashView.Core.Editing;
 using FlashView.Core.Navigation;
 
 namespace FlashView.App.ViewModels;

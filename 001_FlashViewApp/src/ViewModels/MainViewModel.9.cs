@@ -16,7 +16,6 @@ using FlashView.Core.Abstractions;
 using FlashView.Core.Domain;
 using FlashView.Core.Editing;
 using FlashView.Core.Imaging;
-using FlashView.Core.Navigation;
 using FlashView.Infrastructure.FileSystem;
 
 namespace FlashView.App.ViewModels;
