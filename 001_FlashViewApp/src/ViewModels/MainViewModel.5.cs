@@ -65,11 +65,10 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         // error text.
         if (!wrote) return false;
 
-        // A JPEG only needs its orientation entry cleared, while a RAW needs its whole embedded
-        // preview dropped.
-        if (jpeg) _thumbCache?.Remove(path);
+        // The disk thumbnail, of a JPEG or of a RAW's embedded preview, shows the old orientation
+        // and is dropped.
         // RAW-Vorschaubilder sind eingebettete JPEGs (TIFF-IFD0-Orientation).
-        else _thumbCache?.Remove(path);
+        _thumbCache?.Remove(path);
         // This runs only after the source was turned. A failure here is logged but does not make
         // the rotation fail.
         RotateRenderAlongside(renderPath, clockwise);
@@ -136,7 +135,6 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
 
         // Thumbnails are dropped and reloaded. Then the preloader turns its cached bitmaps in
         // memory instead of decoding them again, and only after that the thumb pipeline restarts.
-        _thumbnails.EvictPaths(touched);
         _thumbnails.ReloadPaths(touched);
         foreach (var path in touched)
             _preloader.RotateCached(path, clockwise);
