@@ -50,7 +50,9 @@ public partial class KeyEntryWindow : Window
         var result = await ActivationClient.ActivateAsync(key, LicenseService.UserSid, LicenseService.InstallationId,
             force, UpdateChecker.Display(UpdateChecker.CurrentVersion()));
         IsEnabled = true;
-        if (result.Status == ActivateStatus.Ok && result.Cert is string cert)
+        // Only a certificate that verifies is kept; any other would leave the program at InvalidCert.
+        if (result.Status == ActivateStatus.Ok && result.Cert is string cert
+            && LicenseService.Verify(cert, out _) == CertVerifyStatus.Ok)
         {
             LicenseService.StoreCert(cert);
             string name = LicenseService.TryParseStoredCertPayload()?.Name ?? Environment.UserName;
@@ -66,6 +68,7 @@ public partial class KeyEntryWindow : Window
 
     private static string ResultMessage(ActivateResult result) => result.Status switch
     {
+        ActivateStatus.Ok when result.Cert is not null => S.License_Lockout_InvalidCert,
         ActivateStatus.SlotBusy => S.License_SlotBusy_Message,
         ActivateStatus.InvalidKeyFormat => S.License_Result_InvalidKeyFormat,
         ActivateStatus.NotFound => S.License_Result_NotFound,

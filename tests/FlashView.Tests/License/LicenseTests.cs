@@ -1,4 +1,5 @@
 using System.Buffers.Text;
+using System.Globalization;
 using System.Net;
 using System.Net.Http;
 using System.Text.Json;
@@ -21,6 +22,7 @@ public sealed class LicenseTests : IDisposable
     public void Dispose()
     {
         ActivationClient.HandlerFactoryForTests = null;
+        ServerClock.SystemUtcNow = () => DateTime.UtcNow;
         Directory.Delete(_dir, recursive: true);
     }
 
@@ -48,7 +50,7 @@ public sealed class LicenseTests : IDisposable
     }
 
     [Fact]
-    public void A_certificate_that_does_not_verify_is_InvalidCert_and_not_Pro()
+    public void A_certificate_that_does_not_verify_is_Demo_during_the_trial_and_InvalidCert_after_it()
     {
         // Well formed and signed, for this installation and version, but by a key the program does not hold.
         var payload = JsonSerializer.SerializeToUtf8Bytes(new
@@ -62,6 +64,11 @@ public sealed class LicenseTests : IDisposable
         LicenseService.StoreCert(cert);
 
         Assert.Equal(CertVerifyStatus.UnknownKid, LicenseService.Verify(cert, out _));
+        var during = LicenseService.Current;
+        Assert.Equal((LicenseState.Demo, LicenseService.TrialDays), (during.State, during.DemoDaysRemaining));
+        Assert.True(LicenseService.IsPro);
+
+        ServerClock.Update(DateTime.UtcNow.AddDays(LicenseService.TrialDays + 1));
         Assert.Equal(LicenseState.InvalidCert, LicenseService.Current.State);
         Assert.False(LicenseService.IsPro);
         // The update check still reads the key hash from the unverified payload.
@@ -88,6 +95,19 @@ public sealed class LicenseTests : IDisposable
         // A damaged record is a trial already used, not a fresh one.
         File.WriteAllText(Path.Combine(_dir, "trial"), "reset");
         Assert.Equal(TrialState.AlreadyUsed, LicenseService.Trial(out _));
+    }
+
+    [Fact]
+    public void A_clock_set_back_below_the_latest_time_seen_does_not_add_days()
+    {
+        var now = DateTime.UtcNow;
+        ServerClock.Update(now.AddDays(-30));
+        File.WriteAllText(Path.Combine(_dir, "trial"), now.AddDays(-25).Ticks.ToString(CultureInfo.InvariantCulture));
+        ServerClock.SystemUtcNow = () => now;
+        Assert.Equal(5, LicenseService.Current.DemoDaysRemaining);
+
+        ServerClock.SystemUtcNow = () => now.AddDays(-20);
+        Assert.Equal(5, LicenseService.Current.DemoDaysRemaining);
     }
 
     private sealed class Answer(Func<HttpResponseMessage> answer) : HttpMessageHandler

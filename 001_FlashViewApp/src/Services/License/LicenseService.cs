@@ -62,6 +62,9 @@ internal static class LicenseService
                     CertVerifyStatus.Expired => LicenseState.TimedExpired,
                     _ => LicenseState.InvalidCert,
                 };
+                // A certificate that does not verify is treated like Demo while the trial runs.
+                if (state == LicenseState.InvalidCert && Trial(out int left) == TrialState.Active)
+                    return new LicenseStatus(LicenseState.Demo, left);
                 return new LicenseStatus(state, Cert: payload);
             }
             if (RevocationMark.Reason is string reason)

@@ -3,9 +3,9 @@ using System.Globalization;
 namespace FlashView.App.Services.License;
 
 /// <summary>
-/// The latest server time the program has seen (the Date header of its web calls), kept in the app data
-/// folder. Expiry checks read <see cref="UtcNow"/>, so a system clock set back does not extend a trial or
-/// a timed licence.
+/// The latest time the program has seen, on the system clock or from a server (the Date header of its web
+/// calls), kept in the app data folder. Expiry checks read <see cref="UtcNow"/>, so a system clock set back
+/// does not extend a trial or a timed licence.
 /// </summary>
 internal static class ServerClock
 {
@@ -14,14 +14,19 @@ internal static class ServerClock
     /// <summary>The file of the mark; tests point it at a temp folder.</summary>
     internal static string MarkPath { get; set; } = Path.Combine(AppPaths.AppDataDir, "servertime");
 
-    /// <summary>The later of the system clock and the high-water mark.</summary>
+    /// <summary>The system clock; tests set it back.</summary>
+    internal static Func<DateTime> SystemUtcNow { get; set; } = () => DateTime.UtcNow;
+
+    /// <summary>The later of the system clock and the high-water mark, which it raises to the clock.</summary>
     public static DateTime UtcNow
     {
         get
         {
-            var now = DateTime.UtcNow;
+            var now = SystemUtcNow();
             var mark = ReadMark();
-            return mark > now ? mark : now;
+            if (mark > now) return mark;
+            Update(now);
+            return now;
         }
     }
 
