@@ -116,6 +116,7 @@ public partial class MainWindow : Window
             // In single view, the second column is reduced to zero width instead of being removed,
             // so ReferenceViewer stays in the tree for the next compare.
             Grid.SetColumn(Viewer, 0);
+            Grid.SetColumn(ReferenceViewer, 1);
             PaneCol0.Width = new GridLength(1, GridUnitType.Star);
             PaneCol1.Width = new GridLength(0);
             // Both panes count as active outside compare mode, so neither acts as the inactive
