@@ -718,6 +718,18 @@ namespace FlashView.App
                     }
                 }
             }
+            // Ctrl+arrows and Ctrl+Home/End step to the next, previous, first or last image in grid and
+            // loupe alike and leave the focus where it is. They are taken here, before the folder tree
+            // would scroll with them; not while typing, nor while a popup holds the window's keys.
+            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key is Key.Left or Key.Right or Key.Home or Key.End
+                && e.OriginalSource is not System.Windows.Controls.Primitives.TextBoxBase && this._savedInputBindings.Count == 0)
+            {
+                if (this._vm.IsGridMode) this.MoveGridSelection(e.Key, false);
+                else (e.Key switch { Key.Right => this._vm.NextCommand, Key.Left => this._vm.PreviousCommand,
+                                     Key.Home => this._vm.FirstCommand, _ => this._vm.LastCommand }).Execute(null);
+                e.Handled = true;
+                return;
+            }
             // Everything below is a plain, unmodified key.
             if (Keyboard.Modifiers != ModifierKeys.None) return;
             if (e.OriginalSource is System.Windows.Controls.Primitives.TextBoxBase) return;
