@@ -58,9 +58,9 @@ public sealed partial class MainViewModel
         _preloader = new ImageDecodePipeline(ui, clock, sys, decoder);
         _preloader.FullResDelivered += RaiseFullResReady;
         _thumbnails = new ThumbnailCache(ui, clock, sys, new ThumbnailBackend(thumbCache, _exifStore, Settings), reviews);
-        // Only "Load all" lets the grid fetch cloud-only thumbnails as it scrolls; "Preview" loads
-        // the first ones of a folder and the tiles clicked.
-        _thumbnails.AllowCloud = Settings.CloudMode == CloudThumbnailMode.On;
+        // Only "Load all" lets the grid fetch cloud-only thumbnails as it scrolls, and the loupe
+        // preload cloud-only neighbours; "Preview" loads the first ones of a folder and the tiles clicked.
+        _preloader.IncludeCloudOnly = _thumbnails.AllowCloud = Settings.CloudMode == CloudThumbnailMode.On;
         if (reviews is XmpReviewStore xmp)
         {
             xmp.WriteFailed += (path, ex) => _dispatcher.BeginInvoke(new Action(() => NoteReviewWrite(path, ex)));
@@ -578,7 +578,7 @@ public sealed partial class MainViewModel
     {
         if (Settings.CloudMode == mode) return;
         Settings.CloudMode = mode;
-        _thumbnails.AllowCloud = mode == CloudThumbnailMode.On;
+        _preloader.IncludeCloudOnly = _thumbnails.AllowCloud = mode == CloudThumbnailMode.On;
         RestartThumbPipelineAfterCacheInvalidation();
     }
 
