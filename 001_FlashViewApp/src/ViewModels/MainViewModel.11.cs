@@ -278,7 +278,8 @@ public sealed partial class MainViewModel
             var progress = new Progress<(int done, int total)>(p => StatusRight = string.Format(L.S.Import_Progress_Fmt, p.done, p.total));
             var summary = await Task.Run(() => new CardImportService().ImportAsync(options, progress, null, ct), ct);
             StatusLeft = string.Format(L.S.Import_Summary_Fmt, summary.Copied, summary.Skipped, summary.Failed);
-            if (summary.Copied > 0 && !string.IsNullOrEmpty(RootPath) && PathScope.IsSameOrUnder(options.DestinationRoot, RootPath))
+            // The folders the import created can lie below the open folder even when the destination lies above it.
+            if (summary.Copied > 0 && !string.IsNullOrEmpty(RootPath) && summary.CreatedFolders.Any(f => PathScope.IsSameOrUnder(f, RootPath)))
                 RescanCurrentFolderFilesOnly(false);
             return summary;
         }

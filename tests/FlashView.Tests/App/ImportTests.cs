@@ -1,4 +1,5 @@
 using FlashView.App.Services;
+using FlashView.Core.Navigation;
 
 namespace FlashView.Tests.App;
 
@@ -45,6 +46,19 @@ public sealed class ImportTests : IDisposable
 
         var second = await service.ImportAsync(Options(destination));
         Assert.Equal((0, 3, 0), (second.Copied, second.Skipped, second.Failed));
+    }
+
+    [Fact]
+    public async Task Card_import_above_the_open_folder_reports_a_created_folder_the_open_folder_holds()
+    {
+        NewFile("card/DCIM/IMG_0001.jpg", "jpeg", Shot);
+        var destination = Path.Combine(_dir, "photos");
+        var open = Directory.CreateDirectory(Path.Combine(destination, "2024")).FullName;
+
+        var summary = await new CardImportService().ImportAsync(Options(destination));
+
+        Assert.False(PathScope.IsSameOrUnder(destination, open));
+        Assert.Contains(summary.CreatedFolders, f => PathScope.IsSameOrUnder(f, open));
     }
 
     [Fact]
