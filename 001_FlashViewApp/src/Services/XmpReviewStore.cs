@@ -184,7 +184,8 @@ public sealed class XmpReviewStore : IReviewSink
         }
     }
 
-    private static bool IsJpeg(string path) => SupportedFormats.IsJpeg(Path.GetExtension(path));
+    /// <summary>A JPEG keeps its review inside the file; every other image in its .xmp sidecar.</summary>
+    internal static bool IsJpeg(string path) => SupportedFormats.IsJpeg(Path.GetExtension(path));
 
     // Storable mtime: the sentinel is stored as 0.
     private long StorableMtime(string imagePath)

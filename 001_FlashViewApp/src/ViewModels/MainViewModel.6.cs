@@ -362,8 +362,10 @@ public sealed partial class MainViewModel
         var seen = new HashSet<string>(imagePaths, StringComparer.OrdinalIgnoreCase);
         foreach (var path in imagePaths)
         {
+            // The sidecar goes only with an image whose review it holds: a JPEG keeps its review in
+            // the file, and a .xmp beside it holds the review of the pair's RAW.
             var sidecar = XmpSidecarStore.SidecarPath(path);
-            if (_recipeStore.FileExists(sidecar) && seen.Add(sidecar)) result.Add(sidecar);
+            if (!XmpReviewStore.IsJpeg(path) && _recipeStore.FileExists(sidecar) && seen.Add(sidecar)) result.Add(sidecar);
 
             if (SupportedFormats.IsPsd(Path.GetExtension(path)))
             {

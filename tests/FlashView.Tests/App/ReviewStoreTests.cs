@@ -65,6 +65,21 @@ public sealed class ReviewStoreTests : IDisposable
     }
 
     [Fact]
+    public async Task In_a_raw_and_jpeg_pair_only_the_raw_keeps_its_review_in_the_shared_sidecar()
+    {
+        var raw = NewFile("p.cr3", [1, 2, 3]);
+        var jpeg = NewFile("p.jpg", PlainJpeg);
+        var store = new XmpReviewStore(new RatingsCache(Path.Combine(_dir, "cache"), _clock), _clock);
+
+        await SetAndWaitAsync(store, raw, new ReviewMetadata { Rating = 4 });
+        await SetAndWaitAsync(store, jpeg, new ReviewMetadata { Rating = 1 });
+
+        // Delete takes the sidecar along with the RAW alone (LivingEditCompanionsFor asks IsJpeg).
+        Assert.Equal((false, true), (XmpReviewStore.IsJpeg(raw), XmpReviewStore.IsJpeg(jpeg)));
+        Assert.Equal(4, XmpSidecarStore.Read(jpeg).Rating);
+    }
+
+    [Fact]
     public async Task Ratings_cache_serves_a_stored_review_and_drops_it_when_the_file_changes()
     {
         var jpeg = NewFile("c.jpg", PlainJpeg);
