@@ -55,7 +55,7 @@ public partial class MainWindow : Window
         {
             if (e.PropertyName != nameof(MainViewModel.IsHelpVisible) || !_vm.IsHelpVisible) return;
             var help = new HelpWindow { Owner = this };
-            help.Closed += (_, _) => { _vm.IsHelpVisible = false; FocusSelf(); };
+            help.Closed += (_, _) => { _vm.IsHelpVisible = false; _helpClosedAt = Environment.TickCount; FocusSelf(); };
             help.Show();
         };
         _vm.ExportRequested += OpenExportDialog;

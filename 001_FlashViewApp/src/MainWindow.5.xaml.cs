@@ -47,6 +47,8 @@ public partial class MainWindow : Window
     private bool _suppressTreeNav;
     private bool _syncingDepth;
     private bool _activationClickPending;
+    // When the help sheet last closed (Environment.TickCount), so the press on "?" that closed it is told apart.
+    private int? _helpClosedAt;
     private bool _shuttingDown;
     private CancellationTokenSource? _sessionCts;
     // While the sort popup is open: where the selected tile sat on screen, so re-sorting keeps it there.
@@ -276,6 +278,14 @@ public partial class MainWindow : Window
         _vm.ToggleHelpCommand.Execute(null);
         e.Handled = true;
     }
+
+    /// <summary>
+    /// A press on "?" while the help sheet is open closes the sheet (a click outside it) before the button
+    /// sees it; that press, made no later than the close, is swallowed, so "?" closes the sheet rather than
+    /// opening it again.
+    /// </summary>
+    private void HelpButton_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        => e.Handled = _helpClosedAt is int closedAt && e.Timestamp - closedAt <= 0;
 
     private void SearchBox_PreviewKeyDown(object sender, KeyEventArgs e)
     {
