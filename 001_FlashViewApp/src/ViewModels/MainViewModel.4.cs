@@ -246,10 +246,10 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         // Redact regions ride the same quarter rotation.
         if (_redactRegions.Count > 0)
         {
-            // Redact regions are rotated once per quarter turn, using the current geometry source
-            // size.
-            var (c1w, c1h) = GeomSourceDims();
-            _redactRegions = RedactGeometry.RotateQuarterAll(_redactRegions, c1w, c1h, clockwise);
+            // Redact regions are rotated once per quarter turn, using the size of the geometry
+            // source captured above (GeomSourceDims would now fall back to the cropped image).
+            _redactRegions = RedactGeometry.RotateQuarterAll(_redactRegions, baseBeforeGeometry.PixelWidth,
+                baseBeforeGeometry.PixelHeight, clockwise);
             EditRedactRegionsChanged?.Invoke();
         }
 

@@ -22,4 +22,13 @@ public class RotateTests
         Assert.True(File.Exists(Path.ChangeExtension(raw, ".xmp")));
         Assert.Equal(bytes, File.ReadAllBytes(raw));
     }
+
+    [Fact]
+    public void A_quarter_turn_moves_a_redaction_with_its_uncropped_source()
+    {
+        // 4000x3000 source, however it is cropped: the region turns against the source's size.
+        var turned = RedactGeometry.RotateQuarterAll([new RedactRegion(1200, 900, 200, 100, 0)], 4000, 3000, true);
+        Assert.Equal(new RedactRegion(2100, 1200, 100, 200, 0), turned[0]);
+        Assert.Equal(new RedactRegion(1200, 900, 200, 100, 0), RedactGeometry.RotateQuarterAll(turned, 3000, 4000, false)[0]);
+    }
 }
