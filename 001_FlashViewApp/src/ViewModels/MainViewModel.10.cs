@@ -452,6 +452,7 @@ public sealed partial class MainViewModel
         set
         {
             if (!Set(ref _recursive, value)) return;
+            SyncPsdWatcher(RootPath);
             if (!string.IsNullOrEmpty(RootPath)) _ = LoadRootAsync(RootPath, _nav.Current?.Path, "Recursive");
         }
     }

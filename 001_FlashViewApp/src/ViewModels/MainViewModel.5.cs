@@ -449,7 +449,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
             if (folderPath == null) return;
             _psdWatcher = new PsdFolderWatcher(OnPsdChangedOffThread);
         }
-        _psdWatcher.Watch(folderPath);
+        _psdWatcher.Watch(folderPath, _recursive);
     }
 
     /// Watcher-Ereignis (Fremd-Thread) auf den UI-Faden heben.

@@ -29,4 +29,25 @@ public class PsdBakeTests
             Directory.Delete(dir, true);
         }
     }
+
+    [Fact]
+    public async Task The_watcher_reports_a_psd_saved_back_in_a_subfolder()
+    {
+        var dir = Directory.CreateTempSubdirectory("fv-psd").FullName;
+        try
+        {
+            var sub = Directory.CreateDirectory(Path.Combine(dir, "sub")).FullName;
+            var reported = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            using var watcher = new PsdFolderWatcher(path => reported.TrySetResult(path));
+            watcher.Watch(dir, subfolders: true);
+
+            var psd = Path.Combine(sub, "a_ext.psd");
+            File.WriteAllBytes(psd, [0x38, 0x42, 0x50, 0x53]);
+            Assert.Equal(psd, await reported.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
 }
