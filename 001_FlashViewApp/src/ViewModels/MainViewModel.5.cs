@@ -416,8 +416,9 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         GoToPath(result.HandoverPath);
     }
 
-    /// Ordner neu einlesen (nur Dateien) und auf den laufenden Rescan warten.
-    private async Task MergeNewFilesAsync()
+    /// Ordner neu einlesen (nur Dateien) und auf den laufenden Rescan warten; ist die geänderte
+    /// Datei das Bild in der Lupe, wird es neu dekodiert (der Merge zeigt nur einen neuen Pfad neu an).
+    private async Task MergeNewFilesAsync(string? changedPath = null)
     {
         RescanCurrentFolderFilesOnly();
         var t = _rescanTask;
@@ -427,6 +428,8 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
             try { await t.ConfigureAwait(true); }
             catch (OperationCanceledException) { }
         }
+        if (!_isGridMode && _nav.Current is { } cur && string.Equals(cur.Path, changedPath, StringComparison.OrdinalIgnoreCase))
+            await RefreshCurrentDecodeAsync(cur, false);
     }
 
     private void GoToPath(string path)
@@ -473,7 +476,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
             _thumbnails.EvictPaths(new[] { psdPath });
             _preloader.Reset();
             StatusLeft = string.Format(L.S.Status_PsdUpdated_Fmt, name);
-            await MergeNewFilesAsync().ConfigureAwait(true);
+            await MergeNewFilesAsync(psdPath).ConfigureAwait(true);
             return;
         }
         // Flachversion ist aktuell: nichts zu tun.
@@ -505,7 +508,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         _thumbnails.EvictPaths(new[] { psdPath, ExternalEditNaming.BakeName(psdPath) });
         _preloader.Reset();
         StatusLeft = string.Format(L.S.Status_PsdUpdated_Fmt, name);
-        await MergeNewFilesAsync().ConfigureAwait(true);
+        await MergeNewFilesAsync(psdPath).ConfigureAwait(true);
     }
 
     /// Schreibstempel (UTC) einer Datei; default, wenn nicht lesbar.
