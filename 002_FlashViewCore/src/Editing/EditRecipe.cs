@@ -20,9 +20,12 @@ public sealed record EditRecipe(int Version, string Source, string Target, doubl
             Array.Empty<RedactRegion>(), RedactStyle.Blur, 0.5, EditGradeData.Neutral, 0, 0, null, 0);
 
     /// <summary>True when rendering the recipe changes the photo: geometry, redactions, a grade
-    /// other than neutral, or a RAW develop.</summary>
+    /// other than neutral (the look strength and B&amp;W filter count only with a look chosen), or a
+    /// RAW develop.</summary>
     public bool HasAnyEffect
-        => Angle != 0 || Crop is not null || Redactions.Count > 0 || Grade != EditGradeData.Neutral || Raw is not null;
+        => Angle != 0 || Crop is not null || Redactions.Count > 0 || Raw is not null
+           || (Grade.SafeLookName.Length > 0 ? Grade
+               : Grade with { Strength = EditGradeData.Neutral.Strength, BwFilter = EditGradeData.Neutral.BwFilter }) != EditGradeData.Neutral;
 
     /// <summary>
     /// The recipe turned along with its source when the source's EXIF orientation has changed by

@@ -70,4 +70,12 @@ public class RecipeTests
         Assert.Equal(30, back.Cy, 9);
         Assert.Equal(0, back.Angle, 9);
     }
+
+    [Fact]
+    public void Look_strength_and_bw_filter_count_as_an_effect_only_with_a_look_chosen()
+    {
+        var strengthOnly = EditRecipe.Empty("a.jpg") with { Grade = EditGradeData.Neutral with { Strength = 0.4, BwFilter = 0.7 } };
+        Assert.False(strengthOnly.HasAnyEffect);
+        Assert.True((strengthOnly with { Grade = strengthOnly.Grade with { LookName = "Warm" } }).HasAnyEffect);
+    }
 }
