@@ -333,8 +333,19 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
     private void ApplyUpgradedEditBase(BitmapSource full, string status) => SwapEditBase(full, status);
 
     /// <summary>Ersetzt die Editier-Basis; während der Vorher-Ansicht wird sie nur vorgemerkt.</summary>
-    private void SwapEditBase(BitmapSource next, string status)
+    private void SwapEditBase(BitmapSource next, string status, bool regionsInNextBase = false)
     {
+        // Regions are held in pixels of the base, so they are carried to the new base's size and
+        // keep their place on the image (a quarter turn has already carried them into the turned
+        // base). A recipe left unchanged stays so: its baseline is taken again at the end.
+        var rescale = !regionsInNextBase && _redactRegions.Count > 0;
+        var unchanged = rescale && _recipeBaseline is not null && !HasUnsavedEditChanges;
+        if (rescale)
+        {
+            var (width, height) = GeomSourceDims();
+            _redactRegions = Core.Editing.RedactGeometry.ListToBuffer(Core.Editing.RedactGeometry.ListToDisplay(
+                _redactRegions, width, height, 0d, new Core.Editing.CropRect(0d, 0d, width, height)), next.PixelWidth);
+        }
         // During the before-preview the new base is only stashed, so the preview image stays on
         // screen. The derived caches below are reset either way, because they belong to the old
         // base.
@@ -356,6 +367,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         _rotatedCacheAngle = double.NaN;
         StatusRight = status;
         RegenerateGeometryOrPreview();
+        if (unchanged) _recipeBaseline = RecipeFingerprint(CaptureRecipe(_nav.Current!));
     }
 
     private void RegenerateGeometryOrPreview()

@@ -318,7 +318,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
             return;
         }
 
-        SwapEditBase(rotated, $"{rotated.PixelWidth}×{rotated.PixelHeight}{suffix}");
+        SwapEditBase(rotated, $"{rotated.PixelWidth}×{rotated.PixelHeight}{suffix}", true);
     }
 
     /// <summary>Materialize the currently displayed full-resolution base as real pixels.</summary>

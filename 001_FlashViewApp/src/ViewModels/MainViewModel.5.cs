@@ -615,7 +615,10 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         _redactStyle = r.RedactStyle;
         _redactStrength = r.RedactStrength;
         _redactRegions.Clear();
-        _redactRegions.AddRange(r.Redactions);
+        // The recipe's regions are in pixels of the source it was saved on; they are held in pixels
+        // of the shown base.
+        _redactRegions.AddRange(RedactGeometry.ListToBuffer(RedactGeometry.ListToDisplay(r.Redactions, r.SourceWidth,
+            r.SourceHeight, 0d, new CropRect(0d, 0d, r.SourceWidth, r.SourceHeight)), (int)GeomSourceDims().Item1));
         _straightenAngle = r.Angle;
         _cropN = r.Crop;
         // deferGeometry leaves angle and crop stored but not yet regenerated.
