@@ -416,8 +416,9 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         GoToPath(result.HandoverPath);
     }
 
-    /// Ordner neu einlesen (nur Dateien) und auf den laufenden Rescan warten.
-    private async Task MergeNewFilesAsync()
+    /// Ordner neu einlesen (nur Dateien) und auf den laufenden Rescan warten; ist die geänderte
+    /// Datei das Bild in der Lupe, wird es neu dekodiert (der Merge zeigt nur einen neuen Pfad neu an).
+    private async Task MergeNewFilesAsync(string? changedPath = null)
     {
         RescanCurrentFolderFilesOnly();
         var t = _rescanTask;
@@ -427,6 +428,8 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
             try { await t.ConfigureAwait(true); }
             catch (OperationCanceledException) { }
         }
+        if (!_isGridMode && _nav.Current is { } cur && string.Equals(cur.Path, changedPath, StringComparison.OrdinalIgnoreCase))
+            await RefreshCurrentDecodeAsync(cur, false);
     }
 
     private void GoToPath(string path)
@@ -449,7 +452,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
             if (folderPath == null) return;
             _psdWatcher = new PsdFolderWatcher(OnPsdChangedOffThread);
         }
-        _psdWatcher.Watch(folderPath);
+        _psdWatcher.Watch(folderPath, _recursive);
     }
 
     /// Watcher-Ereignis (Fremd-Thread) auf den UI-Faden heben.
@@ -473,7 +476,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
             _thumbnails.EvictPaths(new[] { psdPath });
             _preloader.Reset();
             StatusLeft = string.Format(L.S.Status_PsdUpdated_Fmt, name);
-            await MergeNewFilesAsync().ConfigureAwait(true);
+            await MergeNewFilesAsync(psdPath).ConfigureAwait(true);
             return;
         }
         // Flachversion ist aktuell: nichts zu tun.
@@ -505,7 +508,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         _thumbnails.EvictPaths(new[] { psdPath, ExternalEditNaming.BakeName(psdPath) });
         _preloader.Reset();
         StatusLeft = string.Format(L.S.Status_PsdUpdated_Fmt, name);
-        await MergeNewFilesAsync().ConfigureAwait(true);
+        await MergeNewFilesAsync(psdPath).ConfigureAwait(true);
     }
 
     /// Schreibstempel (UTC) einer Datei; default, wenn nicht lesbar.
@@ -612,7 +615,10 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         _redactStyle = r.RedactStyle;
         _redactStrength = r.RedactStrength;
         _redactRegions.Clear();
-        _redactRegions.AddRange(r.Redactions);
+        // The recipe's regions are in pixels of the source it was saved on; they are held in pixels
+        // of the shown base.
+        _redactRegions.AddRange(RedactGeometry.ListToBuffer(RedactGeometry.ListToDisplay(r.Redactions, r.SourceWidth,
+            r.SourceHeight, 0d, new CropRect(0d, 0d, r.SourceWidth, r.SourceHeight)), (int)GeomSourceDims().Item1));
         _straightenAngle = r.Angle;
         _cropN = r.Crop;
         // deferGeometry leaves angle and crop stored but not yet regenerated.
