@@ -5,8 +5,9 @@ namespace FlashView.App.Services;
 
 /// <summary>
 /// Watches the shown folder, and its subfolders when the listing includes them, for what an
-/// external editor writes back: PSDs and hand-over files (<c>{base}_ext{N}</c> images). Each change is reported with its full path on a thread-pool
-/// thread; bakes, temporary files and everything else are ignored.
+/// external editor writes back: PSDs and hand-over files (<c>{base}_ext{N}</c> images). Each change
+/// is reported with its full path on a thread-pool thread; bakes, temporary files and everything
+/// else are ignored.
 /// </summary>
 public sealed class PsdFolderWatcher : IDisposable
 {
