@@ -99,12 +99,13 @@ public sealed class VirtualizingFillWrapPanel : VirtualizingPanel, IScrollInfo
     {
         int count = ItemCount();
         // An unbounded width is replaced by 800 so the column count and tile width stay finite;
-        // the returned size still reports the original constraint.
+        // an empty panel reports 0 for an unbounded side, as layout takes no infinite size.
         double viewportWidth = double.IsInfinity(constraint.Width) ? 800 : constraint.Width;
         if (count == 0 || viewportWidth <= 0)
         {
             UpdateScrollInfo(constraint, new Size(viewportWidth, 0));
-            return constraint;
+            return new Size(double.IsInfinity(constraint.Width) ? 0 : constraint.Width,
+                double.IsInfinity(constraint.Height) ? 0 : constraint.Height);
         }
 
         _columns = GridMath.ComputeColumns(viewportWidth, MinItemWidth, FixedColumnCount);
@@ -458,10 +459,12 @@ public sealed class VirtualizingFillWrapPanel : VirtualizingPanel, IScrollInfo
         {
             case NotifyCollectionChangedAction.Remove:
             case NotifyCollectionChangedAction.Replace:
-            case NotifyCollectionChangedAction.Move:
                 // Containers for removed, replaced or moved items are detached at their generator
-                // position; added items are realized by the next measure.
+                // position (the old one for moves); added items are realized by the next measure.
                 RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
+                break;
+            case NotifyCollectionChangedAction.Move:
+                RemoveInternalChildRange(args.OldPosition.Index, args.ItemUICount);
                 break;
         }
         InvalidateMeasure();
