@@ -85,7 +85,10 @@ public sealed class CardImportService
             // Idempotenz: gleich große Datei am Ziel → Basisname behalten und überspringen;
             // sonst erhält die ganze Gruppe einen kollisionsfreien Basisnamen.
             var collision = g.Files.Any(f => IsNaturalCollision(dir, srcBase, f, used));
-            var baseName = collision ? ResolveGroupBaseName(dir, srcBase, exts, used) : srcBase;
+            // An earlier suffixed copy of the same group is reused and checked like the natural name.
+            var copiedBase = collision ? FindCopiedGroupBaseName(dir, srcBase, g.Files, used) : null;
+            if (copiedBase is not null) collision = false;
+            var baseName = copiedBase ?? (collision ? ResolveGroupBaseName(dir, srcBase, exts, used) : srcBase);
 
             foreach (var f in g.Files)
             {
@@ -93,9 +96,9 @@ public sealed class CardImportService
                 var finalName = baseName + Path.GetExtension(f.Path);
                 var finalPath = Path.Combine(dir, finalName);
                 done++;
-                // Only the natural name is checked for an existing copy. After a collision the
-                // base name was chosen to be unused, so nothing there can be a duplicate. Equal
-                // size alone counts as a duplicate.
+                // Only the natural name or an earlier suffixed copy is checked for an existing
+                // copy. After a collision the base name was chosen to be unused, so nothing there
+                // can be a duplicate. Equal size alone counts as a duplicate.
                 if (!collision && IsDuplicate(finalPath, f.Size))
                 {
                     skipped++;
@@ -173,7 +176,10 @@ public sealed class CardImportService
             // Otherwise, a taken target name for any file of the unit (image, sidecar, render or
             // recipe) moves the whole unit to a new stem.
             var collision = !imageDuplicate && UnitTargetNames(unit, unit.Stem).Any(n => used.Contains(n) || File.Exists(Path.Combine(opts.TargetDir, n)));
-            var stem = collision ? ResolveUnitStem(opts.TargetDir, unit, used) : unit.Stem;
+            // An earlier suffixed copy with the same image counts as already copied under that stem.
+            var copiedStem = collision ? FindCopiedUnitStem(opts.TargetDir, unit, used) : null;
+            if (copiedStem is not null) { imageDuplicate = true; collision = false; }
+            var stem = copiedStem ?? (collision ? ResolveUnitStem(opts.TargetDir, unit, used) : unit.Stem);
 
             foreach (var (srcPath, kind) in unit.Files)
             {
@@ -263,6 +269,17 @@ public sealed class CardImportService
         {
             var cand = $"{unit.Stem}_{n}";
             if (UnitStemFree(dir, unit, cand, used)) return cand;
+        }
+    }
+
+    private static string? FindCopiedUnitStem(string dir, CopyUnit unit, HashSet<string> used)
+    {
+        for (var n = 2; ; n++)
+        {
+            var cand = $"{unit.Stem}_{n}";
+            if (UnitStemFree(dir, unit, cand, used)) return null;
+            var image = cand + unit.ImageExt;
+            if (!used.Contains(image) && IsSameFile(unit.ImagePath, Path.Combine(dir, image))) return cand;
         }
     }
 
@@ -520,6 +537,20 @@ public sealed class CardImportService
         {
             var cand = $"{baseName}_{n}";
             if (GroupFree(dir, cand, extList, used)) return cand;
+        }
+    }
+
+    private static string? FindCopiedGroupBaseName(string dir, string baseName, IEnumerable<SourceFile> files, HashSet<string> used)
+    {
+        var fileList = files.ToList();
+        var extList = fileList.Select(f => Path.GetExtension(f.Path)).ToList();
+        for (var n = 2; ; n++)
+        {
+            var cand = $"{baseName}_{n}";
+            if (GroupFree(dir, cand, extList, used)) return null;
+            if (fileList.All(f => !used.Contains(cand + Path.GetExtension(f.Path))
+                                  && IsDuplicate(Path.Combine(dir, cand + Path.GetExtension(f.Path)), f.Size)))
+                return cand;
         }
     }
 

@@ -46,6 +46,14 @@ public sealed class ImportTests : IDisposable
 
         var second = await service.ImportAsync(Options(destination));
         Assert.Equal((0, 3, 0), (second.Copied, second.Skipped, second.Failed));
+
+        // Without renaming, a same-named file from another card folder lands under a suffix, and
+        // a further run finds it there.
+        NewFile("card/DCIM/101CANON/IMG_0001.jpg", "other jpeg", Shot);
+        var kept = Options(destination) with { RenameFiles = false };
+        Assert.Equal(4, (await service.ImportAsync(kept)).Copied);
+        var again = await service.ImportAsync(kept);
+        Assert.Equal((0, 4), (again.Copied, again.Skipped));
     }
 
     [Fact]
@@ -88,5 +96,7 @@ public sealed class ImportTests : IDisposable
 
         var second = await service.CopyToFolderAsync(new CopyToFolderOptions([a], target));
         Assert.Equal((0, 2), (second.Copied, second.Skipped));
+        var third = await service.CopyToFolderAsync(new CopyToFolderOptions([b1, b2], target));
+        Assert.Equal((0, 2), (third.Copied, third.Skipped));
     }
 }
