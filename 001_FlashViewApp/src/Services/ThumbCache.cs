@@ -149,8 +149,15 @@ public sealed class ThumbCache
     {
         // An own-write stamp takes priority over the caller's stamp, because a caller may still
         // hold the stat from before the app rewrote the file.
-        return _stamps.TryGetValue(pathFull, out FileStamp s) ? s
-             : supplied.IsKnown ? supplied
+        if (_stamps.TryGetValue(pathFull, out FileStamp s))
+        {
+            FileStamp cur = FileStamp.Read(lowerRaw);
+            if (!cur.IsKnown || cur == s) return s;
+            // The file changed after the own write; the recorded stamp no longer describes it.
+            _stamps.TryRemove(new KeyValuePair<string, FileStamp>(pathFull, s));
+            return cur;
+        }
+        return supplied.IsKnown ? supplied
              : FileStamp.Read(lowerRaw);
     }
 

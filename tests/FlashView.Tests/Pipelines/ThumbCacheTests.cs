@@ -46,6 +46,12 @@ public sealed class ThumbCacheTests : IDisposable
         File.AppendAllText(a, "x");
         Assert.False(cache.Has(a));
         Assert.True(cache.Has(a, before)); // a caller's known stamp is taken as given, without a stat
+
+        PutThumb(a, 480);
+        var fresh = new ThumbCache(_dir, 480);
+        fresh.NoteOwnWrite(a);
+        File.AppendAllText(a, "y"); // another program edits the file after the app's own write
+        Assert.False(fresh.Has(a));
     }
 
     [Fact]
