@@ -984,6 +984,7 @@ internal sealed class ThumbnailCache
                 {
                     Source = changed ? null : old.Source,
                     IsFailed = !changed && old.IsFailed,
+                    IsFallbackSource = !changed && old.IsFallbackSource,
                     Review = old.Review,
                     IsCloudOnly = old.IsCloudOnly && entry.IsCloudOnly,
                 };
