@@ -79,6 +79,7 @@ internal partial class UpdateProgressWindow
         // Blocks every close, including the title bar button, while the install task is running.
         if (_installing) { e.Cancel = true; return; }
         base.OnClosing(e);
+        if (!e.Cancel) _cts.Cancel();
     }
 
     private void Fail()
