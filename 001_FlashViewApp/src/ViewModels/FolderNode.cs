@@ -32,6 +32,7 @@ public sealed class FolderNode : ViewModelBase
     public bool IsSelected { get => _isSelected; set => Set(ref _isSelected, value); }
 
     private bool _childrenLoaded;
+    private bool _loadStarted;
 
     public void EnsureChildrenLoaded()
     {
@@ -41,13 +42,14 @@ public sealed class FolderNode : ViewModelBase
 
     private async Task EnsureChildrenLoadedAsync()
     {
-        if (_childrenLoaded) return;
+        if (_childrenLoaded || _loadStarted) return;
         // Set before the await so a second expand during the background probe does not start
         // another load.
-        _childrenLoaded = true;
+        _loadStarted = true;
         // Directory enumeration runs off the calling thread; the continuation then edits Children,
         // which the tree binds to.
         var probe = await Task.Run(() => ProbeChildren(Path));
+        if (_childrenLoaded) return;
         LoadChildrenFromProbe(probe);
     }
 
