@@ -532,6 +532,16 @@ public sealed class SearchViewModel : ViewModelBase
         foreach (var r in file_Res) FileResults.Add(r);
         FolderTotal = fTot;
         FileTotal = fileTot;
+        // The caps may have moved while the totals stayed put, so the
+        // overflow links are refreshed on every run.
+        OnChanged(nameof(HasFolderOverflow));
+        OnChanged(nameof(FolderOverflow));
+        OnChanged(nameof(FolderOverflowVisibility));
+        OnChanged(nameof(FolderOverflowText));
+        OnChanged(nameof(HasFileOverflow));
+        OnChanged(nameof(FileOverflow));
+        OnChanged(nameof(FileOverflowVisibility));
+        OnChanged(nameof(FileOverflowText));
         RootMatchCount = rootCount;
         OnChanged(nameof(FoldersSectionVisibility));
         OnChanged(nameof(FilesSectionVisibility));
