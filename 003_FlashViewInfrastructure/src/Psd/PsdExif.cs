@@ -87,7 +87,7 @@ public static class PsdExif
         Str(ModelTag, model);
         // The same stamp feeds both DateTime in IFD0 and DateTimeOriginal in the sub-IFD; a null
         // date adds neither.
-        var stamp = dateTaken?.ToString("yyyy:MM:dd HH:mm:ss");
+        var stamp = dateTaken?.ToString("yyyy:MM:dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         Str(TagDateTime, stamp);
         Str(TagDateTimeOriginal, stamp, inExif: true);
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using FlashView.Infrastructure.Imaging;
 using FlashView.Infrastructure.Psd;
@@ -34,5 +35,11 @@ public class PsdTests
         Assert.Equal(new DateTime(2023, 1, 2, 3, 4, 5, 250), PsdExif.ReadCaptureDateTime(info.Exif!));
         Assert.Equal([30, 20, 10, 0, 60, 50, 40, 0], PsdReader.DecodeToBgr32(fs, info, default));
         Assert.Equal(("NIKON", 2), (ExifReader.ExtractTyped(path)!.Camera, ExifReader.ExtractTyped(path)!.PixelWidth));
+
+        // The date written for a bake does not follow the user's calendar (Thai: the year 2566).
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try { Assert.Equal(new DateTime(2023, 1, 2, 3, 4, 5), PsdExif.ReadCaptureDateTime(PsdExif.Build(new DateTime(2023, 1, 2, 3, 4, 5), "", ""))); }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 }
