@@ -4,7 +4,7 @@ namespace FlashView.Core.Editing;
 
 /// <summary>
 /// A (possibly rotated) rectangular obscure/privacy region, in IMAGE pixel coords: centre + size (width only
-/// along the region's local X, height only along its local Y) + a rotation (radians). Spec §4.9.
+/// along the region's local X, height only along its local Y) + a rotation (radians).
 /// </summary>
 public readonly record struct RedactRegion(double Cx, double Cy, double Width, double Height, double Angle)
 {
@@ -13,7 +13,7 @@ public readonly record struct RedactRegion(double Cx, double Cy, double Width, d
 }
 
 /// <summary>
-/// Math for rectangle redaction + rotate + handle resize (spec §4.9). A region is a centre/size/angle box; it
+/// Math for rectangle redaction + rotate + handle resize. A region is a centre/size/angle box; it
 /// moves, rotates (about its centre — Cx,Cy unchanged, only Angle changes), and each handle resizes along the
 /// appropriate local axes. Pure.
 /// </summary>
@@ -71,7 +71,7 @@ public static class RedactMath
     public static RedactRegion Move(RedactRegion r, double dx, double dy) => r with { Cx = r.Cx + dx, Cy = r.Cy + dy };
 
     /// <summary>Rotate so the region's local +X points toward (px,py) — no angle offset, so the gizmo's "flat"
-    /// glyph sits EXACTLY on the handle ("Alt = free rotation", spec §4.9).</summary>
+    /// glyph sits EXACTLY on the handle ("Alt = free rotation").</summary>
     public static RedactRegion Rotate(RedactRegion r, double px, double py) => r with
     {
         Angle = Math.Atan2(py - r.Cy, px - r.Cx)

@@ -3,7 +3,7 @@ using System;
 namespace FlashView.Core.Editing;
 
 /// <summary>
-/// Pure straighten (free-rotate) math (spec §4.10).
+/// Pure straighten (free-rotate) math.
 /// The user drags a line along something that should be level → the level angle; the image rotates by it, and the
 /// largest aspect-preserving crop INSIDE the rotated image is taken. Resampling is BICUBIC (Catmull-Rom).
 /// </summary>
