@@ -68,11 +68,11 @@ public static class PsdWriter
         long resourceLenPos = wr.BeginLengthBlock();
         WriteResolutionInfo(wr);                                 // 1005: 72 dpi
         WriteVersionInfo(wr);                                    // 1057: hasRealMergedData = true (Composite valid)
-        if (iccProfile is { Length: > 0 }) WriteResource(wr, 1039, iccProfile);
-        if (exif is { Length: > 0 })       WriteResource(wr, 1058, PsdExif.Normalize(exif, w, h));
-        if (xmp is { Length: > 0 })        WriteResource(wr, 1060, xmp);
+        if (iccProfile is { Length: > 0 }) WriteResource(wr, PsdResource.IccProfile, iccProfile);
+        if (exif is { Length: > 0 })       WriteResource(wr, PsdResource.Exif, PsdExif.Normalize(exif, w, h));
+        if (xmp is { Length: > 0 })        WriteResource(wr, PsdResource.Xmp, xmp);
         var thumb = BuildThumbnailResource(bmp);
-        if (thumb is not null)             WriteResource(wr, 1036, thumb);
+        if (thumb is not null)             WriteResource(wr, PsdResource.Thumbnail, thumb);
         wr.EndLengthBlock(resourceLenPos);
 
         wr.WriteUInt32(0);                                       // layer and mask section: keine
@@ -100,7 +100,7 @@ public static class PsdWriter
         p.WriteInt16(1); p.WriteInt16(1);                        // hResUnit (1 = ppi) / widthUnit (1 = inch)
         p.WriteUInt32(72 << 16);                                 // vResolution
         p.WriteInt16(1); p.WriteInt16(1);                        // vResUnit / heightUnit
-        WriteResource(wr, 1005, payload.ToArray());
+        WriteResource(wr, PsdResource.ResolutionInfo, payload.ToArray());
     }
 
     /// <summary>Version-Info 1057: hasRealMergedData = true plus Writer-/Reader-Name "FlashView".</summary>
@@ -113,7 +113,7 @@ public static class PsdWriter
         p.WriteUnicodeString("FlashView");                       // writerName
         p.WriteUnicodeString("FlashView");                       // readerName
         p.WriteUInt32(1);                                        // fileVersion
-        WriteResource(wr, 1057, payload.ToArray());
+        WriteResource(wr, PsdResource.VersionInfo, payload.ToArray());
     }
 
     /// <summary>
