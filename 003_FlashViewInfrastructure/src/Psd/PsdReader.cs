@@ -147,21 +147,21 @@ public static class PsdReader
     {
         switch (res.Id)
         {
-            case 1039:   // resICC profile
+            case PsdResource.IccProfile:   // resICC profile
                 info.HasIccProfile = res.Data.Length != 0;
                 break;
-            case 1058:   // resEXIF data
+            case PsdResource.Exif:   // resEXIF data
                 info.Exif = res.Data;
                 info.Orientation = PsdExif.ReadOrientation(res.Data);
                 break;
-            case 1060:   // XMP metadata
+            case PsdResource.Xmp:   // XMP metadata
                 info.Xmp = res.Data;
                 break;
-            case 1033:   // resThumbnail
-            case 1036:
+            case PsdResource.ThumbnailOld:   // resThumbnail
+            case PsdResource.Thumbnail:
                 ReadThumbnail(info, res);
                 break;
-            case 1057:   // version info
+            case PsdResource.VersionInfo:   // version info
                 ReadVersionInfo(info, res);
                 break;
         }
@@ -178,7 +178,7 @@ public static class PsdReader
             int tw = r.ReadInt32(), th = r.ReadInt32();
             if (format != 1) return;                                // 0 = veraltetes kRawRGB -> ignorieren
             // 1036 hat Vorrang vor 1033
-            if (res.Id == 1033 && info.ThumbnailJpeg is not null) return;
+            if (res.Id == PsdResource.ThumbnailOld && info.ThumbnailJpeg is not null) return;
             info.ThumbnailJpeg = res.Data[28..];
             info.ThumbWidth = tw;
             info.ThumbHeight = th;
