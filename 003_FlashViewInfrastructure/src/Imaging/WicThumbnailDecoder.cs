@@ -28,8 +28,8 @@ public static class WicThumbnailDecoder
 
         if (SupportedFormats.IsPsd(ext))
         {
-            var (img, dpi, depth) = PsdImageSource.DecodeThumb(path, targetEdge, CancellationToken.None);
-            return new ThumbDecodeResult(img, dpi, depth);
+            var (img, width, height) = PsdImageSource.DecodeThumb(path, targetEdge, CancellationToken.None);
+            return new ThumbDecodeResult(img, width, height);
         }
 
         try
