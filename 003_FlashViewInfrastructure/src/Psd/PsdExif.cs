@@ -100,18 +100,18 @@ public static class PsdExif
         // IFD0 and the long string values follow both, so every offset is
         // known before writing. IFD0 entries are written in tag-id order; the
         // Exif IFD pointer (0x8769) sorts after all of them.
-        var ifd0Short = strings.Where(s => !s.inExif).OrderBy(s => s.tag).ToList();
-        var exifLong = strings.Where(s => s.inExif).ToList();
+        var ifd0Strings = strings.Where(s => !s.inExif).OrderBy(s => s.tag).ToList();
+        var exifStrings = strings.Where(s => s.inExif).ToList();
 
         // One extra entry for the fixed Orientation and one for the Exif IFD pointer when the
         // sub-IFD has entries.
-        int ifd0Entries = ifd0Short.Count + 1 /* Orientation */ + (exifLong.Count > 0 ? 1 : 0);
+        int ifd0Entries = ifd0Strings.Count + 1 /* Orientation */ + (exifStrings.Count > 0 ? 1 : 0);
 
         // Each IFD is a two-byte count, twelve bytes per entry, and a four-byte next-IFD offset;
         // for example, Make, Model and DateTime plus Orientation and the pointer give 2 + 5 × 12 +
         // 4 = 66 bytes.
         int ifd0Bytes = 2 + ifd0Entries * 12 + 4;
-        int exifBytes = exifLong.Count > 0 ? 2 + exifLong.Count * 12 + 4 : 0;
+        int exifBytes = exifStrings.Count > 0 ? 2 + exifStrings.Count * 12 + 4 : 0;
 
         int ifd0Off = 8;
         int exifOff = ifd0Off + ifd0Bytes;
@@ -168,11 +168,11 @@ public static class PsdExif
 
         // Splitting at 0x0112 keeps IFD0 in ascending tag order with Orientation written between
         // Make/Model and DateTime.
-        WriteAll(ifd0Short.Where(s => s.tag < TagOrientation).ToList());
+        WriteAll(ifd0Strings.Where(s => s.tag < TagOrientation).ToList());
         WriteEntry(TagOrientation, TypeShort, 1, 1); // Orientation 1: upright.
-        WriteAll(ifd0Short.Where(s => s.tag > TagOrientation).ToList());
+        WriteAll(ifd0Strings.Where(s => s.tag > TagOrientation).ToList());
         // The Exif IFD pointer comes last, and only when the sub-IFD has entries.
-        if (exifLong.Count > 0)
+        if (exifStrings.Count > 0)
             WriteEntry(TagExifIfd, TypeLong, 1, (uint)exifOff);
 
         // A zero next-IFD offset ends the chain after IFD0; the Exif sub-IFD is reached only
@@ -180,11 +180,11 @@ public static class PsdExif
         BinaryPrimitives.WriteUInt32LittleEndian(span[pos..], 0);
         pos += 4;
 
-        if (exifLong.Count > 0)
+        if (exifStrings.Count > 0)
         {
-            BinaryPrimitives.WriteUInt16LittleEndian(span[pos..], (ushort)exifLong.Count);
+            BinaryPrimitives.WriteUInt16LittleEndian(span[pos..], (ushort)exifStrings.Count);
             pos += 2;
-            WriteAll(exifLong);
+            WriteAll(exifStrings);
             BinaryPrimitives.WriteUInt32LittleEndian(span[pos..], 0);
         }
 
