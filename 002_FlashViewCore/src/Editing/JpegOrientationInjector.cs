@@ -55,7 +55,7 @@ public static class JpegOrientationInjector
         error = null;
         // The length field sits 2 bytes before the signature; later it is rewritten in place once
         // the new segment length is known.
-        int sigPos = dataStart - 2;
+        int lengthPos = dataStart - 2;
         // The TIFF header follows the 6-byte "Exif\0\0" signature; every IFD offset below is
         // relative to this position.
         int tiffStart = dataStart + 6;
@@ -123,10 +123,10 @@ public static class JpegOrientationInjector
         int newIfd0Size = 2 + (entryCount + 1) * 12 + 4; // Zaehler + Eintraege + Next-IFD-Zeiger
         // The new IFD0 is appended after the old TIFF block, so all old offsets, including the
         // IFD1 thumbnail, stay valid.
-        int thumbRel = segEnd - tiffStart; // = Groesse des bisherigen TIFF-Blocks
+        int newIfd0Rel = segEnd - tiffStart; // = Groesse des bisherigen TIFF-Blocks
         // TIFF offsets must be even, so one pad byte is inserted when the old block length is odd.
-        int pad = thumbRel & 1;
-        thumbRel += pad;
+        int pad = newIfd0Rel & 1;
+        newIfd0Rel += pad;
         // dataLength counts from the signature, so the 2 length bytes are added back here; 0xFFFD
         // keeps the segment with its marker within 64 KB.
         int newSegLen = dataLength + 2 /*Laengenfeld*/ + pad + newIfd0Size;
@@ -144,15 +144,15 @@ public static class JpegOrientationInjector
         Array.Copy(jpeg, segEnd, result, segEnd + pad + newIfd0Size, jpeg.Length - segEnd);
 
         // Segmentlaenge (big-endian, inkl. der 2 Laengenbytes)
-        result[sigPos] = (byte)(newSegLen >> 8);
-        result[sigPos + 1] = (byte)newSegLen;
+        result[lengthPos] = (byte)(newSegLen >> 8);
+        result[lengthPos + 1] = (byte)newSegLen;
         // IFD0-Zeiger im TIFF-Header auf das neue IFD0 hinter dem alten Block setzen.
-        WriteU32(result, tiffStart + 4, (uint)thumbRel, le);
+        WriteU32(result, tiffStart + 4, (uint)newIfd0Rel, le);
 
         // IFD0-Tabelle mit sortiertem Orientation-Eintrag schreiben.
-        int witness = segEnd + pad; // Schreibposition des neuen IFD0
-        WriteU16(result, witness, (ushort)(entryCount + 1), le);
-        int outEntries = witness + 2;
+        int newIfd0Pos = segEnd + pad; // Schreibposition des neuen IFD0
+        WriteU16(result, newIfd0Pos, (ushort)(entryCount + 1), le);
+        int outEntries = newIfd0Pos + 2;
         bool inserted = false;
         // The entries are copied from the old table in order, and Orientation goes in before the
         // first larger tag so that the tags stay sorted.
