@@ -222,7 +222,7 @@ public static class JpegOrientationInjector
         foreach (var segment in JpegSegmentReader.Read(ms))
         {
             // Fewer than 6 data bytes cannot hold the Exif signature.
-            if (segment.Marker != 0xE1 || segment.DataLength < 6) continue;
+            if (segment.Marker != JpegSegmentReader.App1 || segment.DataLength < 6) continue;
             if (JpegSegmentReader.HasSignature(ms, in segment, JpegSegmentReader.ExifSignatureLax))
                 return segment;
         }
