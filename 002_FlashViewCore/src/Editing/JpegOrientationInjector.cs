@@ -27,8 +27,7 @@ public static class JpegOrientationInjector
             error = "kein JPEG (SOI fehlt)";
             return false;
         }
-        var app1 = FindExifApp1(jpeg);
-        if (app1 is { } exif)
+        if (FindExifApp1(jpeg) is { } exif)
             return TryPatchExistingApp1(jpeg, (int)exif.DataStart, exif.DataLength, orientation,
                                         out result, out error);
         // Kein EXIF: minimales APP1 direkt hinter den SOI.
