@@ -5,7 +5,6 @@ using FlashView.Core.Editing;
 using FlashView.Core.Navigation;
 using FlashView.Core.Raw;
 using FlashView.Infrastructure.Imaging;
-using OrientOps = FlashView.Core.Editing.OrientationMath;
 
 namespace FlashView.Infrastructure.Raw;
 
@@ -55,7 +54,7 @@ public sealed class RawEditSession : IDisposable
 
     /// <summary>Orientierung, die von der Container- zur effektiven
     /// Ausrichtung führt.</summary>
-    public int PendingRotation => OrientOps.Between(ContainerOrientation, EffectiveOrientation);
+    public int PendingRotation => OrientationMath.Between(ContainerOrientation, EffectiveOrientation);
 
     // Lazy: der Proxy wird erst beim ersten Zugriff auf die effektive
     // Ausrichtung gedreht.
