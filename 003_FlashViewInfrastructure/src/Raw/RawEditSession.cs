@@ -215,11 +215,11 @@ public sealed class RawEditSession : IDisposable
         if (eff is not (5 or 6 or 7 or 8))
             return eff;
         bool frameTransposed = Frame.Height > Frame.Width;
-        bool universeTransposed = PendingRotation is 5 or 6 or 7 or 8;
+        bool pendingTransposed = PendingRotation is 5 or 6 or 7 or 8;
         // Some cameras store the embedded JPEG already turned upright. When the preview's aspect
         // already matches the aspect the effective orientation would give, rotation is applied;
         // otherwise the JPEG is taken as already turned and left as is.
-        if ((preview.PixelHeight > preview.PixelWidth) != (frameTransposed ^ universeTransposed))
+        if ((preview.PixelHeight > preview.PixelWidth) != (frameTransposed ^ pendingTransposed))
             return eff;
         return 1;
     }
@@ -316,10 +316,10 @@ public sealed class RawEditSession : IDisposable
 
     static byte Quant(float encoded, float dither)
     {
-        float v64 = encoded * 255f + dither;
+        float value = encoded * 255f + dither;
         // Clamped to 0..255 because the dither can push the value past either end; truncation does
         // the rounding.
-        return v64 <= 0 ? (byte)0 : v64 >= 255 ? (byte)255 : (byte)v64;
+        return value <= 0 ? (byte)0 : value >= 255 ? (byte)255 : (byte)value;
     }
 
     public void Dispose()
