@@ -66,22 +66,22 @@ internal static class PackBits
                 continue;
             }
             // wörtlicher Lauf bis vor die nächste Dreier-Wiederholung, höchstens 128
-            int litterStart = s;
-            int litterLen = 0;
-            while (s < src.Length && litterLen < 128)
+            int literalStart = s;
+            int literalLen = 0;
+            while (s < src.Length && literalLen < 128)
             {
                 // The literal stops before a run of three equal bytes; a pair alone is cheaper
                 // kept inside the literal.
                 if (s + 2 < src.Length && src[s] == src[s + 1] && src[s] == src[s + 2])
                     break;
                 s++;
-                litterLen++;
+                literalLen++;
             }
             // The header is length-1, 0..127. The loop always takes at least one byte, because a
             // single byte was not a repeat.
-            dest[d++] = (byte)(litterLen - 1);
-            src.Slice(litterStart, litterLen).CopyTo(dest.Slice(d));
-            d += litterLen;
+            dest[d++] = (byte)(literalLen - 1);
+            src.Slice(literalStart, literalLen).CopyTo(dest.Slice(d));
+            d += literalLen;
         }
         return d;
     }
