@@ -49,8 +49,7 @@ internal static class PackBits
     public static int Encode(ReadOnlySpan<byte> src, Span<byte> dest)
     {
         int s = 0, d = 0;
-        var span = src.Length;
-        while (s < span)
+        while (s < src.Length)
         {
             // Wiederholungslauf (2..128 gleiche Bytes)
             int run = 1;
