@@ -57,8 +57,7 @@ internal sealed class RawFrontService
             if (usedAdobe)
             {
                 // The red/blue multiplier ratio selects the colour matrix for this white balance.
-                var adobe = FlashView.Core.Raw.DngColor.RgbCamR6M3((double)cm[2] / cm[0], out _);
-                m = adobe;
+                m = FlashView.Core.Raw.DngColor.RgbCamR6M3((double)cm[2] / cm[0], out _);
             }
             else
             {
