@@ -32,10 +32,10 @@ public static class RedactMath
     {
         var (axX, ayX) = AxisX(r.Angle);
         var (axY, ayY) = AxisY(r.Angle);
-        (double X, double Y) Ell(double lx, double ly) => (r.Cx + (lx * axX) + (ly * axY), r.Cy + (lx * ayX) + (ly * ayY));
+        (double X, double Y) ToWorld(double lx, double ly) => (r.Cx + (lx * axX) + (ly * axY), r.Cy + (lx * ayX) + (ly * ayY));
         return new[]
         {
-            Ell(-r.HalfW, -r.HalfH), Ell(r.HalfW, -r.HalfH), Ell(r.HalfW, r.HalfH), Ell(-r.HalfW, r.HalfH)
+            ToWorld(-r.HalfW, -r.HalfH), ToWorld(r.HalfW, -r.HalfH), ToWorld(r.HalfW, r.HalfH), ToWorld(-r.HalfW, r.HalfH)
         };
     }
 
