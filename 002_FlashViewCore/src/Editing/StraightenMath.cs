@@ -60,8 +60,7 @@ public static class StraightenMath
         var rw = a * rh;
         var rwC = Math.Min(rw, imgW);
         rh = Math.Min(rh, imgH);
-        var rect = new CropRect((imgW - rwC) / 2, (imgH - rh) / 2, rwC, rh);
-        return rect;
+        return new CropRect((imgW - rwC) / 2, (imgH - rh) / 2, rwC, rh);
     }
 
     /// <summary>
