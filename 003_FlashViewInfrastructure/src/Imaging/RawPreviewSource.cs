@@ -41,7 +41,7 @@ internal static class RawPreviewSource
         }
         else if (FlashView.Core.Navigation.SupportedFormats.IsCr3(ext))
         {
-            (byte[]? j, byte[]? h) Cr3Preview;
+            (byte[]? j, byte[]? h) cr3Preview;
             int fw = 0, fh = 0;
             if (cr3FullSize)
             {
@@ -55,16 +55,16 @@ internal static class RawPreviewSource
                 j ??= Cr3JpegExtractor.ExtractLargestJpeg(path);
                 // The head comes from the full-size extraction even when the JPEG came from a
                 // fallback.
-                Cr3Preview = (j, bestH);
+                cr3Preview = (j, bestH);
             }
             else
             {
                 var p = Cr3JpegExtractor.ExtractPreviewWithDims(path);
-                Cr3Preview = (p?.Jpeg, p?.Head);
+                cr3Preview = (p?.Jpeg, p?.Head);
                 // FullW and FullH stay 0 when no preview is found, and the throw below follows.
                 if (p != null) { fw = p.NativeW; fh = p.NativeH; }
             }
-            var (cr3Jpeg, cr3Head) = Cr3Preview;
+            var (cr3Jpeg, cr3Head) = cr3Preview;
             // Both CR3 paths meet here, so a null after every fallback means no usable preview.
             if (cr3Jpeg == null) throw new RawDecodeException(path);
             // XMP wins over the container orientation.
