@@ -3,7 +3,7 @@ using System;
 namespace FlashView.Core.Editing;
 
 /// <summary>
-/// Pure straighten (free-rotate) math (spec §4.10).
+/// Pure straighten (free-rotate) math.
 /// The user drags a line along something that should be level → the level angle; the image rotates by it, and the
 /// largest aspect-preserving crop INSIDE the rotated image is taken. Resampling is BICUBIC (Catmull-Rom).
 /// </summary>
@@ -60,8 +60,7 @@ public static class StraightenMath
         var rw = a * rh;
         var rwC = Math.Min(rw, imgW);
         rh = Math.Min(rh, imgH);
-        var rect = new CropRect((imgW - rwC) / 2, (imgH - rh) / 2, rwC, rh);
-        return rect;
+        return new CropRect((imgW - rwC) / 2, (imgH - rh) / 2, rwC, rh);
     }
 
     /// <summary>
