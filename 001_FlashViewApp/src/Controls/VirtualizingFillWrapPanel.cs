@@ -443,8 +443,7 @@ public sealed class VirtualizingFillWrapPanel : VirtualizingPanel, IScrollInfo
         double? target = GridMath.ComputeScrollToIndexOffset(dataIndex, _columns, _itemHeight, _renderOffset, _viewport.Height);
         if (target.HasValue)
         {
-            double v = target.GetValueOrDefault();
-            SetVerticalOffsetCore(v, snapToRow: false);
+            SetVerticalOffsetCore(target.Value, snapToRow: false);
         }
     }
 
