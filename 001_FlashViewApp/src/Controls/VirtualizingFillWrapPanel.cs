@@ -127,7 +127,7 @@ public sealed class VirtualizingFillWrapPanel : VirtualizingPanel, IScrollInfo
             if (_columns != _lastAnchorColumns || _itemHeight != _lastAnchorItemHeight)
             {
                 int selIdx = SelectedIndexOfOwner();
-                double selScreenY;
+                double screenHeight;
                 // The anchor is chosen again only when none is held or the selection moved, so
                 // successive resize steps keep the same item in place instead of drifting.
                 if (_resizeAnchorIdx < 0 || selIdx != _resizeAnchorSelIdx)
@@ -138,9 +138,9 @@ public sealed class VirtualizingFillWrapPanel : VirtualizingPanel, IScrollInfo
                 }
                 // The constraint height is the new viewport height; the old one is used only when
                 // the height is unbounded.
-                selScreenY = double.IsInfinity(constraint.Height) ? _viewport.Height : constraint.Height;
+                screenHeight = double.IsInfinity(constraint.Height) ? _viewport.Height : constraint.Height;
                 _vertOffset = GridMath.ComputeResizeAnchorOffset(
-                    _resizeAnchorIdx, _resizeAnchorCentered, _columns, _itemHeight, selScreenY, count);
+                    _resizeAnchorIdx, _resizeAnchorCentered, _columns, _itemHeight, screenHeight, count);
                 // The render offset follows the adjusted offset at once, so the realized range
                 // computed below matches the preserved position.
                 _renderOffset = _vertOffset;
