@@ -18,7 +18,7 @@ public sealed class VirtualizingFillWrapPanel : VirtualizingPanel, IScrollInfo
 {
     public static readonly DependencyProperty MinItemWidthProperty =
         DependencyProperty.Register(nameof(MinItemWidth), typeof(double), typeof(VirtualizingFillWrapPanel),
-            new FrameworkPropertyMetadata(248d, FrameworkPropertyMetadataOptions.AffectsMeasure));
+            new FrameworkPropertyMetadata(GridTileMinWidth, FrameworkPropertyMetadataOptions.AffectsMeasure));
     public static readonly DependencyProperty ItemHeightProperty =
         DependencyProperty.Register(nameof(ItemHeight), typeof(double), typeof(VirtualizingFillWrapPanel),
             new FrameworkPropertyMetadata(280d, FrameworkPropertyMetadataOptions.AffectsMeasure));
