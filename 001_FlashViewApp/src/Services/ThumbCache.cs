@@ -145,20 +145,20 @@ public sealed class ThumbCache
         catch { return false; }
     }
 
-    private FileStamp ResolveStamp(string pathFull, string lowerRaw, FileStamp supplied)
+    private FileStamp ResolveStamp(string pathFull, string path, FileStamp supplied)
     {
         // An own-write stamp takes priority over the caller's stamp, because a caller may still
         // hold the stat from before the app rewrote the file.
         if (_stamps.TryGetValue(pathFull, out FileStamp s))
         {
-            FileStamp cur = FileStamp.Read(lowerRaw);
+            FileStamp cur = FileStamp.Read(path);
             if (!cur.IsKnown || cur == s) return s;
             // The file changed after the own write; the recorded stamp no longer describes it.
             _stamps.TryRemove(new KeyValuePair<string, FileStamp>(pathFull, s));
             return cur;
         }
         return supplied.IsKnown ? supplied
-             : FileStamp.Read(lowerRaw);
+             : FileStamp.Read(path);
     }
 
     /// <summary>Returns the cached thumb, or decodes, caches and returns a new one.</summary>
