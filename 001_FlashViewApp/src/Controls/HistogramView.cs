@@ -87,18 +87,18 @@ internal sealed class HistogramView : FrameworkElement
                 // Row 0 is the top of the bitmap. yUp runs from 128 down to 1, so a bar of height
                 // h fills the bottom h rows and a height of 0 fills none.
                 int yUp = BodyHeight - y;
-                int cr = 0, cg = 0, cb = 0;
-                if (yUp <= rh) { cr += RContrib.Item1; cg += RContrib.Item2; cb += RContrib.Item3; }
-                if (yUp <= gh) { cr += GContrib.Item1; cg += GContrib.Item2; cb += GContrib.Item3; }
-                if (yUp <= bh) { cr += BContrib.Item1; cg += BContrib.Item2; cb += BContrib.Item3; }
-                if ((cr | cg | cb) == 0) continue;
+                int cb = 0, cg = 0, cr = 0;
+                if (yUp <= rh) { cb += RContrib.Item1; cg += RContrib.Item2; cr += RContrib.Item3; }
+                if (yUp <= gh) { cb += GContrib.Item1; cg += GContrib.Item2; cr += GContrib.Item3; }
+                if (yUp <= bh) { cb += BContrib.Item1; cg += BContrib.Item2; cr += BContrib.Item3; }
+                if ((cb | cg | cr) == 0) continue;
                 int o = y * stride + bx * 4;
                 // Bgra32 stores blue, green, red, alpha, so Item1 of each contribution lands in
                 // blue and Item3 in red. Where red and green overlap: blue 60+75=135, green
                 // 55+180=235, red 200+60=260, clamped to 255.
-                px[o]     = (byte)Math.Min(cr, 255);
+                px[o]     = (byte)Math.Min(cb, 255);
                 px[o + 1] = (byte)Math.Min(cg, 255);
-                px[o + 2] = (byte)Math.Min(cb, 255);
+                px[o + 2] = (byte)Math.Min(cr, 255);
                 px[o + 3] = 255;
             }
         }
