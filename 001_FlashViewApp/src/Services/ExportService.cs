@@ -95,8 +95,7 @@ public sealed class ExportService
         CancellationToken ct)
     {
         var decoded = await _decoder.DecodeAsync(src, null, ct).ConfigureAwait(false);
-        var source = (System.Windows.Media.Imaging.BitmapSource)decoded.NativeSource;
-        var bitmap = source;
+        var bitmap = (System.Windows.Media.Imaging.BitmapSource)decoded.NativeSource;
         // A null, zero or negative edge length keeps the original size.
         if (longEdge is > 0)
             bitmap = BitmapHelper.ScaleToLongEdge(bitmap, longEdge.Value);
