@@ -253,8 +253,7 @@ public static class MeasurementRunner
             // Every fifth sample is timed at full resolution; 200 samples give indices 0, 5 ...
             // 195, which is 40 decodes.
             var stage2Sample = sample.Where((_, i) => i % Stage2SampleStride == 0).ToList();
-            var stage2Count = stage2Sample.Count;
-            var stage2Samples = new List<double>(stage2Count);
+            var stage2Samples = new List<double>(stage2Sample.Count);
             var stage2ByExt = new Dictionary<string, List<double>>(StringComparer.OrdinalIgnoreCase);
             foreach (var entry in stage2Sample)
             {
