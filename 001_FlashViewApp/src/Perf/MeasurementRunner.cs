@@ -297,7 +297,7 @@ public static class MeasurementRunner
 
             // --- Assemble the snapshot ---
             var (megapixels, buckets, aspect) = AggregateDimensions(dims);
-            var stage0ByExtStages = BuildByExtension(stage0ByExt, stage1ByExt, stage2ByExt);
+            var byExtensionStages = BuildByExtension(stage0ByExt, stage1ByExt, stage2ByExt);
 
             var folderSeconds = folderScanMs / 1000.0;
             var performance = new PerformanceBlock
@@ -318,7 +318,7 @@ public static class MeasurementRunner
                     ASlots = Math.Max(1, systemInfo.ProcessorCount / 4),
                     BSlots = bSlots,
                 },
-                ByExtension = stage0ByExtStages.Count > 0 ? stage0ByExtStages : null,
+                ByExtension = byExtensionStages.Count > 0 ? byExtensionStages : null,
             };
 
             return new Result(performance, megapixels, buckets, aspect,
