@@ -429,7 +429,7 @@ public sealed class CardImportService
     internal static DateTime GroupDate(CompanionGroup g)
     {
         var media = g.Files.Where(f => IsMedia(f.Extension)).ToList();
-        return (media.Count > 0 ? (IReadOnlyList<SourceFile>)media : g.Files).Min(f => f.Mtime);
+        return (media.Count > 0 ? media : g.Files).Min(f => f.Mtime);
     }
 
     /// <summary>Tagesordner-Anker: Kalendertag von <paramref name="stamp"/> minus <paramref name="dayStartHour"/>
