@@ -253,8 +253,7 @@ public static class MeasurementRunner
             // Every fifth sample is timed at full resolution; 200 samples give indices 0, 5 ...
             // 195, which is 40 decodes.
             var stage2Sample = sample.Where((_, i) => i % Stage2SampleStride == 0).ToList();
-            var stage2Count = stage2Sample.Count;
-            var stage2Samples = new List<double>(stage2Count);
+            var stage2Samples = new List<double>(stage2Sample.Count);
             var stage2ByExt = new Dictionary<string, List<double>>(StringComparer.OrdinalIgnoreCase);
             foreach (var entry in stage2Sample)
             {
@@ -298,7 +297,7 @@ public static class MeasurementRunner
 
             // --- Assemble the snapshot ---
             var (megapixels, buckets, aspect) = AggregateDimensions(dims);
-            var stage0ByExtStages = BuildByExtension(stage0ByExt, stage1ByExt, stage2ByExt);
+            var byExtensionStages = BuildByExtension(stage0ByExt, stage1ByExt, stage2ByExt);
 
             var folderSeconds = folderScanMs / 1000.0;
             var performance = new PerformanceBlock
@@ -319,7 +318,7 @@ public static class MeasurementRunner
                     ASlots = Math.Max(1, systemInfo.ProcessorCount / 4),
                     BSlots = bSlots,
                 },
-                ByExtension = stage0ByExtStages.Count > 0 ? stage0ByExtStages : null,
+                ByExtension = byExtensionStages.Count > 0 ? byExtensionStages : null,
             };
 
             return new Result(performance, megapixels, buckets, aspect,
