@@ -75,7 +75,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         return true;
     }
 
-    /// Die bearbeitete Fassung soll aufrecht bleiben (#135): ihre eigene
+    /// Die bearbeitete Fassung soll aufrecht bleiben: ihre eigene
     /// Orientation um denselben Schritt mitdrehen und ihren Miniatur-Eintrag
     /// räumen. Best-effort.
     private void RotateRenderAlongside(string? renderPath, bool clockwise)
@@ -411,7 +411,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         // Eigene Übergabe merken, damit ihr Watcher-Echo nicht als Rückgabe zählt.
         _ownHandoverPath = result.HandoverPath;
         _ownHandoverStamp = StampOf(result.HandoverPath);
-        // Die frische Datei sofort aufnehmen und hinspringen (#36).
+        // Die frische Datei sofort aufnehmen und hinspringen.
         await MergeNewFilesAsync().ConfigureAwait(true);
         GoToPath(result.HandoverPath);
     }

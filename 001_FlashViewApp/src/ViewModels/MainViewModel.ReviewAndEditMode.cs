@@ -178,7 +178,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         if (name == nameof(CurrentImage)) OnChanged(nameof(EmptyHintVisibility));
     }
 
-    // ===== Editiermodus (spec §7.2) =====
+    // ===== Editiermodus =====
 
     public bool IsEditMode => _isEditMode;
     public Visibility EditToolbarVisibility => _isEditMode ? Visibility.Visible : Visibility.Collapsed;
