@@ -53,7 +53,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
     {
         if (_navStartTicks == 0) return false;
         var elapsed = Stopwatch.GetElapsedTime(_navStartTicks).TotalMilliseconds;
-        return elapsed < 1000;
+        return elapsed < NavThrottleSafetyMs;
     }
 
     private void ReleaseNavThrottle()
@@ -125,7 +125,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
             // example, moves at 0, 60 and 250 ms are treated as normal, burst and normal. The very
             // first move is never a burst.
             var burstNav = _lastNavigateTicks != 0
-                && Stopwatch.GetElapsedTime(_lastNavigateTicks, now).TotalMilliseconds < 100;
+                && Stopwatch.GetElapsedTime(_lastNavigateTicks, now).TotalMilliseconds < BurstNavIntervalMs;
             _lastNavigateTicks = now;
             BeginNavSession();
             ApplyCurrent(burstNav);
@@ -576,7 +576,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         if (targetPaths.Count == 0) return;
         // Batches of 100 or more ask first. Only an explicit false cancels, so with no handler the
         // batch proceeds.
-        if (targetPaths.Count >= 100 && ConfirmBatchRequested?.Invoke(verb, targetPaths.Count) == false) return;
+        if (targetPaths.Count >= BatchConfirmThreshold && ConfirmBatchRequested?.Invoke(verb, targetPaths.Count) == false) return;
 
         // Counts batches waiting on the gate so the progress text can show how many are queued
         // behind this one.
@@ -587,12 +587,12 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         {
             var prevFocusPath = _nav.Current?.Path;
             var undo = new BatchEdit { Verb = verb, Selection = selectionSnapshot, FocusPath = prevFocusPath };
-            var showProgress = targetPaths.Count >= 500;
+            var showProgress = targetPaths.Count >= BatchProgressThreshold;
             // Work runs in chunks of 500, and large batches yield after each chunk so the UI can
             // repaint. For example, 1200 targets report progress at 500, 1000 and 1200.
-            for (var start = 0; start < targetPaths.Count; start += 500)
+            for (var start = 0; start < targetPaths.Count; start += BatchChunkSize)
             {
-                var end = Math.Min(start + 500, targetPaths.Count);
+                var end = Math.Min(start + BatchChunkSize, targetPaths.Count);
                 for (var i = start; i < end; i++)
                 {
                     var path = targetPaths[i];
