@@ -509,7 +509,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
 
 	private readonly HashSet<string> _xmpWriteFailures = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
 
-	private readonly Debouncer _loadingOverlayDelay = new Debouncer(TimeSpan.FromMilliseconds(500.0), "loading-overlay");
+	private readonly Debouncer _loadingOverlayDelay = new Debouncer(TimeSpan.FromMilliseconds(LoadingOverlayDelayMs), "loading-overlay");
 
 	internal readonly ConcurrentDictionary<string, DateTime> _libraryPrefetchedAt = new ConcurrentDictionary<string, DateTime>(System.StringComparer.OrdinalIgnoreCase);
 
