@@ -341,7 +341,7 @@ namespace FlashView.App.ViewModels
                                 // Only large images are downscaled, and the scale maps the long
                                 // side onto target. Example: long side 6000 with target 2048 gives
                                 // a scale of 0.3413, so the long side comes out at about 2048 px.
-                                if (longSide > target * 12 / UndoStackCapacity)
+                                if (longSide > target * 12 / 10)
                                 {
                                     double scale = (double)target / longSide;
                                     var scaledBitmap = new TransformedBitmap(source, new ScaleTransform(scale, scale));
