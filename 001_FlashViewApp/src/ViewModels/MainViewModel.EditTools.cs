@@ -1076,9 +1076,9 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
     /// <summary>
     /// Sharpen is scaled by 1.2, so 0.5 becomes 0.6.
     /// </summary>
-    public double EditUsmSharpenAmount => _editSharpen * 1.2f;
+    public double EditUsmSharpenAmount => _editSharpen * SharpenAmountMax;
 
-    public double EditUsmStructureAmount => _editStructure * 1.0;
+    public double EditUsmStructureAmount => _editStructure * StructureAmountMax;
 
     public event Action? EditUsmChanged;
 }
