@@ -5,7 +5,7 @@ using FlashView.Core.Raw;
 using FlashView.Infrastructure.Raw;
 using System.Linq;
 using System.Text.Json;
-using WinBmp = System.Windows.Media.Imaging.BitmapSource;
+using System.Windows.Media.Imaging;
 
 namespace FlashView.App.ViewModels;
 
@@ -84,7 +84,7 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         Sharpen: prev?.Sharpen ?? 0.5f,
         Recover: prev?.Recover ?? true);
 
-    private sealed record SpatialJob(double Chroma, double Luma, IReadOnlyList<FlashView.Core.Editing.RedactRegion> Regions, FlashView.Core.Editing.RedactStyle RedactStyle, float RedactStrength, WinBmp Base, FlashView.Core.Editing.Lut3D? PreLut = null, bool SwapLut = false);
+    private sealed record SpatialJob(double Chroma, double Luma, IReadOnlyList<FlashView.Core.Editing.RedactRegion> Regions, FlashView.Core.Editing.RedactStyle RedactStyle, float RedactStrength, BitmapSource Base, FlashView.Core.Editing.Lut3D? PreLut = null, bool SwapLut = false);
 
     private sealed record EditGradeSnapshot(string LookName, double Strength, double BwFilter, double Brightness, double Contrast, double Saturation, double Warmth, double Highlights, double Shadows, double NrChroma, double NrLuma, double Sharpen, double Structure, double Vignette);
 
@@ -149,5 +149,5 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         public bool FileExists(string path) => File.Exists(path);
     }
 
-    private sealed partial record LivingEditJob(ImageEntry Entry, EditRecipe Recipe, string RecipePath, string TargetPath, bool RecipeExisted, FlashView.Core.Editing.Lut3D? Lut, WinBmp? FullDecode, ReviewMetadata Review, FlashView.Infrastructure.Raw.RawEditSession? RawSession);
+    private sealed partial record LivingEditJob(ImageEntry Entry, EditRecipe Recipe, string RecipePath, string TargetPath, bool RecipeExisted, FlashView.Core.Editing.Lut3D? Lut, BitmapSource? FullDecode, ReviewMetadata Review, FlashView.Infrastructure.Raw.RawEditSession? RawSession);
 }
