@@ -81,8 +81,8 @@ public sealed class FilterViewModel : ViewModelBase
     {
         get
         {
-            foreach (var service in _exifFacets)
-                if (service.HasSelection) return true; return false;
+            foreach (var facet in _exifFacets)
+                if (facet.HasSelection) return true; return false;
         }
     }
 
@@ -92,8 +92,8 @@ public sealed class FilterViewModel : ViewModelBase
         get
         {
             var parts = new List<string>();
-            foreach (var service in _exifFacets)
-                if (service.Selected is { } value) parts.Add(service == Iso ? "ISO " + value : value);
+            foreach (var facet in _exifFacets)
+                if (facet.Selected is { } value) parts.Add(facet == Iso ? "ISO " + value : value);
             // With no selection, the label falls back to the tooltip text.
             return parts.Count == 0 ? L.S.Filter_ExifTooltip : string.Join(" · ", parts);
         }
@@ -130,7 +130,7 @@ public sealed class FilterViewModel : ViewModelBase
 
     private void ResetExifSelectionsCore()
     {
-        foreach (var service in _exifFacets) service.ResetSelection();
+        foreach (var facet in _exifFacets) facet.ResetSelection();
     }
 
     /// <summary>Drops the EXIF filter entirely.</summary>
@@ -138,7 +138,7 @@ public sealed class FilterViewModel : ViewModelBase
     {
         // This is unlike the reset: the facets are cleared and the popup closed, but Changed() is
         // never called, so the listing is not refreshed from here.
-        foreach (var service in _exifFacets) service.Clear();
+        foreach (var facet in _exifFacets) facet.Clear();
         IsExifPopupOpen = false;
         NotifyExifFlags();
     }
