@@ -470,7 +470,7 @@ public sealed class SearchViewModel : ViewModelBase
         // the old shape inserted 1000+ rows into two ItemsControls and
         // then kept the UI thread busy scanning the grid for live-count
         // highlighting after the overlay had already painted.
-        List<SearchResult> fRes, file_Res;
+        List<SearchResult> fRes, fileRes;
         int fTot, fileTot, rootCount;
         try
         {
@@ -478,7 +478,7 @@ public sealed class SearchViewModel : ViewModelBase
             // when this run started, even if a "show more" click changes the fields meanwhile.
             var capFolders = _folderCap;
             var capFiles = _fileCap;
-            (fRes, file_Res, fTot, fileTot, rootCount) = await Task.Run(() =>
+            (fRes, fileRes, fTot, fileTot, rootCount) = await Task.Run(() =>
             {
                 var fRes = new List<SearchResult>();
                 var fTot = 0;
@@ -529,7 +529,7 @@ public sealed class SearchViewModel : ViewModelBase
         FolderResults.Clear();
         foreach (var r in fRes) FolderResults.Add(r);
         FileResults.Clear();
-        foreach (var r in file_Res) FileResults.Add(r);
+        foreach (var r in fileRes) FileResults.Add(r);
         FolderTotal = fTot;
         FileTotal = fileTot;
         // The caps may have moved while the totals stayed put, so the
