@@ -301,10 +301,10 @@ public sealed partial class MainViewModel : ViewModelBase, ISlideshowHost, IGrid
         // HEIF: kein zusätzliches Voll-Decode, die angezeigte Basis bleibt.
         if (Core.Navigation.SupportedFormats.IsHeif(entry.DisplayExtension))
             return;
-        if (CurrentImage is not { } basel) return;
+        if (CurrentImage is not { } shownBase) return;
         // Angezeigte Basis schon (nahezu) so groß wie das Original — kein zweites Voll-Decode.
         if (TryGetNativeSize(entry.Path, out var nw, out var nh) && nw > 0 && nh > 0
-            && Math.Max(basel.PixelWidth, basel.PixelHeight) >= Math.Max(nw, nh) * 9 / 8)
+            && Math.Max(shownBase.PixelWidth, shownBase.PixelHeight) >= Math.Max(nw, nh) * 9 / 8)
             return;
         try
         {
