@@ -169,8 +169,7 @@ namespace FlashView.App.ViewModels
         /// (mit vollem Begradigungswinkel und Crop), dann Anzeige → Puffer.</summary>
         private List<RedactRegion> MapRegionsForExport(int bufWidth)
         {
-            (double, double) d = GeomSourceDims();
-            double strW = d.Item1, strH = d.Item2;
+            (double strW, double strH) = GeomSourceDims();
             // Two steps: source to display with the full angle and crop, then display to the
             // export buffer width.
             return RedactGeometry.ListToBuffer(
