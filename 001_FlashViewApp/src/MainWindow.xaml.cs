@@ -37,12 +37,12 @@ namespace FlashView.App
             this._secondaryLoupe?.LoupeViewer.BoostEffectCacheForInteraction();
             // A null look is matched against the cached identity LUT so the fast path below also
             // covers "vignette only" after the identity texture has been packed once.
-            Lut3D? identity = lut ?? this._identityLut;
+            Lut3D? wanted = lut ?? this._identityLut;
             // Fast path: the texture already on the GPU is for this same LUT instance, so only the
             // vignette needs updating and no repack is done. ReferenceEquals is deliberate,
             // because an equal but distinct LUT must still be repacked.
             if (this._editEffect is not null && this._effect.Packed is not null
-                && ReferenceEquals(identity, this._effect.Packed))
+                && ReferenceEquals(wanted, this._effect.Packed))
             {
                 // If the look is gone and the vignette is effectively zero, this falls through to
                 // the detach branch instead of keeping an identity pass running.
