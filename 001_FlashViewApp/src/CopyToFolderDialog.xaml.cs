@@ -36,9 +36,8 @@ public partial class CopyToFolderDialog : Window
         if (settings.CopyTargets.Count > 0)
         {
             var menu = new ContextMenu();
-            foreach (var t in settings.CopyTargets)
+            foreach (var path in settings.CopyTargets)
             {
-                var path = t;
                 var item = new MenuItem { Header = path };
                 item.Click += (_, _) => TargetBox.Text = path;
                 menu.Items.Add(item);
