@@ -27,7 +27,7 @@ public partial class CopyToFolderDialog : Window
         SourceInitialized += (_, _) =>
         {
             var h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            int on = 1; DwmSetWindowAttribute(h, 20, ref on, 4);
+            int on = 1; DwmSetWindowAttribute(h, DarkTitleBar.DWMWA_USE_IMMERSIVE_DARK_MODE, ref on, 4);
         };
         _settings = settings;
         HeaderText.Text = string.Format(S.Copy_Header_Fmt, imageCount);

@@ -25,7 +25,7 @@ public partial class ExportDialog : Window
         {
             var h = new WindowInteropHelper(this).Handle;
             int on = 1;
-            _ = DwmSetWindowAttribute(h, 20, ref on, sizeof(int));
+            _ = DwmSetWindowAttribute(h, DarkTitleBar.DWMWA_USE_IMMERSIVE_DARK_MODE, ref on, sizeof(int));
         };
         _paths = paths;
         _settings = settings;

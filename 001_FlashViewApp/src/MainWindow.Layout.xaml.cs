@@ -339,7 +339,7 @@ public partial class MainWindow : Window
             int enabled = 1;
             // Attribute 20 is DWMWA_USE_IMMERSIVE_DARK_MODE; the return code is ignored, so older
             // systems just keep the light bar.
-            DwmSetWindowAttribute(hwnd, 20, ref enabled, sizeof(int));
+            DwmSetWindowAttribute(hwnd, DarkTitleBar.DWMWA_USE_IMMERSIVE_DARK_MODE, ref enabled, sizeof(int));
         }
         catch
         {

@@ -49,7 +49,7 @@ public partial class SettingsWindow : Window
             int dark = 1;
             // Attribute 20 with value 1 asks DWM for a dark title bar. The return code is ignored,
             // so a system that does not support it just keeps the default frame.
-            DwmSetWindowAttribute(hwnd, 20, ref dark, 4);
+            DwmSetWindowAttribute(hwnd, DarkTitleBar.DWMWA_USE_IMMERSIVE_DARK_MODE, ref dark, 4);
         };
         _vm = vm;
         _originalSort = vm.SortMode;

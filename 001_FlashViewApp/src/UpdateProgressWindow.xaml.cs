@@ -26,7 +26,7 @@ internal partial class UpdateProgressWindow
             int dark = 1;
             // Attribute 20 asks DWM for a dark title bar; the call's result is ignored, so an
             // unsupported system just keeps the default frame.
-            DwmSetWindowAttribute(hwnd, 20, ref dark, sizeof(int));
+            DwmSetWindowAttribute(hwnd, DarkTitleBar.DWMWA_USE_IMMERSIVE_DARK_MODE, ref dark, sizeof(int));
         };
         // Runs after the window is shown so the dialog can paint status and progress while the
         // download is awaited.

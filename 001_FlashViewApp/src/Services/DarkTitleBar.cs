@@ -12,7 +12,7 @@ public static class DarkTitleBar
     /// <summary>
     /// Attribute id passed to DwmSetWindowAttribute as a 4-byte BOOL value of 1.
     /// </summary>
-    private const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
+    internal const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
 
     /// <summary>Darkens a window's title bar as soon as its handle exists, so it paints dark from its first frame.</summary>
     public static void Attach(Window window)
