@@ -55,7 +55,7 @@ public static class PsdExif
             {
                 continue;
             }
-            // The four signature bytes are skipped, so the returned block starts at the TIFF
+            // The six signature bytes are skipped, so the returned block starts at the TIFF
             // byte-order mark.
             int s = (int)seg.DataStart + JpegSegmentReader.ExifSignature.Length;
             int e = (int)seg.SegmentEnd;
