@@ -540,15 +540,14 @@ public sealed class CardImportService
         }
     }
 
-    private static string? FindCopiedGroupBaseName(string dir, string baseName, IEnumerable<SourceFile> files, HashSet<string> used)
+    private static string? FindCopiedGroupBaseName(string dir, string baseName, IReadOnlyList<SourceFile> files, HashSet<string> used)
     {
-        var fileList = files.ToList();
-        var extList = fileList.Select(f => Path.GetExtension(f.Path)).ToList();
+        var extList = files.Select(f => Path.GetExtension(f.Path)).ToList();
         for (var n = 2; ; n++)
         {
             var cand = $"{baseName}_{n}";
             if (GroupFree(dir, cand, extList, used)) return null;
-            if (fileList.All(f => !used.Contains(cand + Path.GetExtension(f.Path))
+            if (files.All(f => !used.Contains(cand + Path.GetExtension(f.Path))
                                   && IsDuplicate(Path.Combine(dir, cand + Path.GetExtension(f.Path)), f.Size)))
                 return cand;
         }
