@@ -35,8 +35,8 @@ public partial class SettingsWindow : Window
 
     /// <summary>
     /// Live edits (sort, depth, recursion, columns, cloud mode, slideshow, compare side, zoom sync)
-    /// go straight to the view model, and Cancel writes the captured originals back. Everything
-    /// else waits in the working copy until OK.
+    /// go straight to the view model, and Cancel, or closing without OK, writes the captured
+    /// originals back. Everything else waits in the working copy until OK.
     /// </summary>
     public SettingsWindow(MainViewModel vm)
     {
@@ -146,6 +146,13 @@ public partial class SettingsWindow : Window
 
         // From here on, control changes apply live.
         _initializing = false;
+        // Closing by the title bar or Alt+F4 leaves DialogResult unset, so the live edits are
+        // reverted as on Cancel, unless OK is already applying them.
+        Closing += (_, _) =>
+        {
+            if (DialogResult == null && OkButton.IsEnabled)
+                Cancel_Click(this, new RoutedEventArgs());
+        };
     }
 
     private void CompareSide_Changed(object sender, RoutedEventArgs e)
